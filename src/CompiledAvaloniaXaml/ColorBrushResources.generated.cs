@@ -1,0 +1,237 @@
+namespace CompiledAvaloniaXaml {
+    using System;
+    using System.Collections.Generic;
+    using global::Avalonia.Controls;
+
+    public partial class ColorBrushResources {
+
+        /// <summary>
+        /// Each key is the resource name that views look up, so renaming a key breaks every binding
+        /// that uses it without any compile-time error. Keys must be unique within this array
+        /// because PopulateStrings adds them one by one. Order has no effect on lookup, since the
+        /// dictionary is keyed. Some keys share the same text, such as L.Port and L.PortNumber
+        /// ("PORT") or L.ScanSlaves and L.ScanTitle. They stay separate so another language can
+        /// word them differently. Several values are bare fragments like "left", "found", "points"
+        /// or "days left" and hold no placeholders. Any number shown beside them is not part of
+        /// these strings.
+        /// </summary>
+        private static readonly KeyValuePair<string, string>[] EnglishStrings = {
+            new("L.AppName", "FIELDBENCH"),
+            new("L.Port", "PORT"),
+            new("L.Baud", "BAUD"),
+            new("L.Raw", "Raw"),
+            new("L.ScanSlaves", "Scan slaves"),
+            new("L.Record", "Record"),
+            new("L.Clear", "Clear"),
+            new("L.Connected", "Connected"),
+            new("L.Disconnected", "Disconnected"),
+            new("L.Listening", "Listening"),
+            new("L.DeviceLost", "Device lost"),
+            new("L.Connect", "Connect"),
+            new("L.Disconnect", "Disconnect"),
+            new("L.Split", "SPLIT"),
+            new("L.Listen", "LISTEN"),
+            new("L.UnitId", "UNIT ID"),
+            new("L.NoConnection", "No connection"),
+            new("L.Pause", "Pause"),
+            new("L.Resume", "Resume"),
+            new("L.Connections", "CONNECTIONS"),
+            new("L.Profiles", "PROFILES"),
+            new("L.NothingYet", "Nothing yet."),
+            new("L.Monitor", "Monitor"),
+            new("L.Master", "Master"),
+            new("L.Slave", "Slave"),
+            new("L.Time", "TIME"),
+            new("L.DeltaMs", "Δ MS"),
+            new("L.Dir", "DIR"),
+            new("L.Len", "LEN"),
+            new("L.Frame", "FRAME"),
+            new("L.Hex", "HEX"),
+            new("L.Ascii", "ASCII"),
+            new("L.SwitchLens", "Switch lens"),
+            new("L.Detected", "detected"),
+            new("L.FilterErrors", "Errors only"),
+            new("L.FilterPlaceholder", "Filter hex / ASCII…"),
+            new("L.EmptyTimeline", "Create a connection to start capturing."),
+            new("L.ByteInspector", "BYTE INSPECTOR"),
+            new("L.NoLens", "No lens applied — bytes shown raw."),
+            new("L.ApplyLens", "Apply lens →"),
+            new("L.SelectFrame", "Select a frame to inspect."),
+            new("L.Addr", "ADDR"),
+            new("L.Func", "FUNC"),
+            new("L.Data", "DATA"),
+            new("L.Crc", "CRC"),
+            new("L.AiExplain", "AI EXPLAIN"),
+            new("L.AiEmpty", "Select one or more frames to begin."),
+            new("L.AiExplainSelection", "Explain selection"),
+            new("L.AiIdentify", "Identify unknown protocol"),
+            new("L.AiAsk", "Ask about this frame…"),
+            new("L.AiTrial", "Trial"),
+            new("L.AiLeft", "left"),
+            new("L.Subscribe", "Subscribe"),
+            new("L.AiOffline", "AI needs a network connection — core features are unaffected."),
+            new("L.AiQuotaOut", "Trial quota exhausted — subscribe for 1000 explanations / month."),
+            new("L.Registers", "Registers"),
+            new("L.PollTasks", "Poll tasks"),
+            new("L.Send", "Send"),
+            new("L.Chart", "Chart"),
+            new("L.Log", "Log"),
+            new("L.Address", "ADDRESS"),
+            new("L.Tag", "TAG"),
+            new("L.Type", "TYPE"),
+            new("L.Value", "VALUE"),
+            new("L.Trend", "TREND"),
+            new("L.RawCol", "RAW"),
+            new("L.RW", "R/W"),
+            new("L.Generator", "GENERATOR"),
+            new("L.Task", "TASK"),
+            new("L.Target", "TARGET"),
+            new("L.Interval", "INTERVAL"),
+            new("L.LastCycle", "LAST CYCLE"),
+            new("L.Errors", "ERRORS"),
+            new("L.Enabled", "ENABLED"),
+            new("L.Actions", "ACTIONS"),
+            new("L.NewTask", "+ New task"),
+            new("L.NewTag", "+ New tag"),
+            new("L.SerialScheduling", "SAME CONNECTION · SERIAL SCHEDULING"),
+            new("L.SparseInfo", "SPARSE MAP · ILLEGAL ADDRESS → EXC 02 AUTO"),
+            new("L.Favorites", "FAVORITES"),
+            new("L.Recent", "RECENT"),
+            new("L.SaveCurrent", "+ Save current"),
+            new("L.Clients", "CLIENTS"),
+            new("L.ImportPointMap", "Import point map…"),
+            new("L.ExportCsv", "↓ Export CSV"),
+            new("L.JumpTimeline", "Jump to timeline ↑"),
+            new("L.Fps", "FPS"),
+            new("L.NewConnection", "New connection"),
+            new("L.Serial", "Serial"),
+            new("L.TcpClient", "TCP client"),
+            new("L.TcpServer", "TCP server"),
+            new("L.BaudRate", "BAUD RATE"),
+            new("L.DataBits", "DATA BITS"),
+            new("L.Parity", "PARITY"),
+            new("L.StopBits", "STOP BITS"),
+            new("L.FlowControl", "FLOW CONTROL"),
+            new("L.Host", "HOST"),
+            new("L.PortNumber", "PORT"),
+            new("L.StartAs", "START AS"),
+            new("L.StartAsHint", "Monitor listens passively · Master polls devices · Slave simulates one. Switch anytime — same connection, same capture."),
+            new("L.NoDevice", "No device on hand?"),
+            new("L.NoDeviceHint", "Run the demo — a simulated master and slave, wired together."),
+            new("L.RunDemo", "Run demo →"),
+            new("L.Cancel", "Cancel"),
+            new("L.ScanTitle", "Scan slaves"),
+            new("L.From", "FROM"),
+            new("L.To", "TO"),
+            new("L.Probe", "PROBE"),
+            new("L.Timeout", "TIMEOUT"),
+            new("L.SweepParams", "Also sweep common serial parameters"),
+            new("L.SweepHint", "9600–115200 baud × N / E parity — adds roughly 4 minutes"),
+            new("L.Responding", "RESPONDING"),
+            new("L.Found", "found"),
+            new("L.OpenAsMaster", "Open as Master →"),
+            new("L.StopScan", "Stop scan"),
+            new("L.StartScan", "Start scan"),
+            new("L.ScanKeep", "Found slaves stay in the list after stopping."),
+            new("L.Scanning", "Scanning"),
+            new("L.Probing", "Probing"),
+            new("L.Elapsed", "elapsed"),
+            new("L.ImportTitle", "Import point map"),
+            new("L.ImportSubtitle", "AI extracted from pasted content"),
+            new("L.SourceLabel", "SOURCE — PASTED CONTENT"),
+            new("L.ReExtract", "↻ Re-extract"),
+            new("L.PdfComing", "Whole-PDF import with page picker — coming in 1.0.x"),
+            new("L.AddressBase", "ADDRESS BASE — CONFIRM TO IMPORT"),
+            new("L.Base1", "4xxxx · PLC, 1-based"),
+            new("L.Base0", "0-based · protocol"),
+            new("L.BaseWhy", "This decides the wire address of every register below — the single most common import mistake."),
+            new("L.AiSuggests", "AI suggests:"),
+            new("L.PointsExtracted", "points extracted"),
+            new("L.Ready", "ready"),
+            new("L.NeedReview", "need review"),
+            new("L.Status", "STATUS"),
+            new("L.Order", "ORDER"),
+            new("L.Scale", "SCALE"),
+            new("L.Unit", "UNIT"),
+            new("L.SaveProfile", "Save device profile"),
+            new("L.ImportN", "Import"),
+            new("L.Points", "points"),
+            new("L.SegmentedNote", "Creates segmented poll tasks · ≤125 registers each"),
+            new("L.PasteHere", "Paste a register table (text) or an image of the manual page, then Extract."),
+            new("L.Extract", "Extract"),
+            new("L.Extractions", "extractions"),
+            new("L.Settings", "Settings"),
+            new("L.General", "General"),
+            new("L.Appearance", "Appearance"),
+            new("L.License", "License"),
+            new("L.AiAssistant", "AI assistant"),
+            new("L.AiKey", "Subscription key"),
+            new("L.SaveKey", "Save"),
+            new("L.RemoveKey", "Remove key"),
+            new("L.Updates", "Updates"),
+            new("L.About", "About"),
+            new("L.Theme", "Theme"),
+            new("L.ThemeLight", "Light"),
+            new("L.ThemeDark", "Dark"),
+            new("L.Language", "Language"),
+            new("L.BufferSize", "Timeline buffer (frames)"),
+            new("L.LicenseKey", "License key"),
+            new("L.LicensedTo", "Licensed to"),
+            new("L.Devices", "Devices"),
+            new("L.Validation", "Validation"),
+            new("L.NoPhoneHome", "Permanently offline after activation — no phone-home, ever."),
+            new("L.OfflineActivation", "Offline activation."),
+            new("L.MachineCodeIs", "This machine's code is"),
+            new("L.OfflineHow", "— open activation-portal.example/activate on any device, exchange it for an activation file, then import it here."),
+            new("L.ImportActivation", "Import activation file…"),
+            new("L.Activate", "Activate"),
+            new("L.Activated", "Activated"),
+            new("L.FreeTier", "Free"),
+            new("L.TrialTier", "Pro trial"),
+            new("L.DaysLeft", "days left"),
+            new("L.StartTrial", "Start 14-day Pro trial"),
+            new("L.Explanations", "Explanations"),
+            new("L.PointExtractions", "Point map extractions"),
+            new("L.ThisMonth", "this month"),
+            new("L.Privacy", "Privacy"),
+            new("L.PrivacyNote", "Frames are sent only when you press Explain. Nothing is stored on the gateway."),
+            new("L.PreviewSent", "Preview what gets sent"),
+            new("L.Version", "Version"),
+            new("L.CheckNow", "Check now"),
+            new("L.NotifyUpdates", "Notify about updates"),
+            new("L.NeverSilent", "Never installs silently — you choose when."),
+            new("L.Telemetry", "Anonymous usage statistics"),
+            new("L.TelemetryOff", "Off by default. No frame content is ever included."),
+            new("L.UpgradePro", "Upgrade to Pro"),
+            new("L.Export", "Export"),
+            new("L.Demo", "Demo"),
+            new("L.OK", "OK"),
+        };
+
+        /// <summary>
+        /// Fills an existing dictionary rather than building a new one, so the same English set can
+        /// be merged into a dictionary the caller already owns. Every entry is added in array
+        /// order. An empty array would leave d unchanged.
+        /// </summary>
+        public static void PopulateStrings(IServiceProvider c, ResourceDictionary d) {
+            foreach (KeyValuePair<string, string> entry in EnglishStrings) {
+                // Add throws if the key is already present, so a key repeated in EnglishStrings,
+                // or one already in d, fails the whole population instead of silently overwriting.
+                // Passing a dictionary that already holds other "L." keys needs this in mind.
+                d.Add(entry.Key, entry.Value);
+            }
+        }
+
+        /// <summary>
+        /// Returns a fresh dictionary holding only the English entries. A new instance is made on
+        /// each call, so callers never share or mutate one another's copy.
+        /// </summary>
+        public static ResourceDictionary CreateStrings(IServiceProvider c) {
+            ResourceDictionary d = new ResourceDictionary();
+            // The new dictionary is empty at this point, so the duplicate-key failure in
+            // PopulateStrings can only come from a key repeated inside EnglishStrings itself.
+            PopulateStrings(c, d);
+            return d;
+        }
+    }
+}

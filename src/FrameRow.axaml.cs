@@ -16,6 +16,6 @@ public partial class FrameRow : UserControl
         // view.
         var host = this.FindAncestorOfType<SessionCenterView>();
         if (host?.DataContext is SessionViewModel vm)
-            await vm.Ai.ExplainFrameAsync(f);
+            await vm.Assistant.ExplainFrameAsync(f);
     }
 }

@@ -58,25 +58,25 @@ public partial class MasterPanelView : UserControl
         // IsChecked and the page's IsVisible both use the same converter instance per index, so a
         // tab button and its page stay paired; changing one index without the other shows the
         // wrong page or no page.
-        registersTab.Bind(ToggleButton.IsCheckedProperty, new Binding("SelectedTab") { Converter = TabIndex.Zero });
+        registersTab.Bind(ToggleButton.IsCheckedProperty, new Binding("SelectedTab") { Converter = ViewModels.TabIndex.Zero });
         tabs.Children.Add(registersTab);
 
         var pollTasksTab = new RadioButton { GroupName = "mtab" };
         pollTasksTab.Classes.Add("ptab");
         pollTasksTab.Bind(ContentControl.ContentProperty, new DynamicResourceExtension("L.PollTasks"));
-        pollTasksTab.Bind(ToggleButton.IsCheckedProperty, new Binding("SelectedTab") { Converter = TabIndex.One });
+        pollTasksTab.Bind(ToggleButton.IsCheckedProperty, new Binding("SelectedTab") { Converter = ViewModels.TabIndex.One });
         tabs.Children.Add(pollTasksTab);
 
         var sendTab = new RadioButton { GroupName = "mtab" };
         sendTab.Classes.Add("ptab");
         sendTab.Bind(ContentControl.ContentProperty, new DynamicResourceExtension("L.Send"));
-        sendTab.Bind(ToggleButton.IsCheckedProperty, new Binding("SelectedTab") { Converter = TabIndex.Two });
+        sendTab.Bind(ToggleButton.IsCheckedProperty, new Binding("SelectedTab") { Converter = ViewModels.TabIndex.Two });
         tabs.Children.Add(sendTab);
 
         var chartTab = new RadioButton { GroupName = "mtab" };
         chartTab.Classes.Add("ptab");
         chartTab.Bind(ContentControl.ContentProperty, new DynamicResourceExtension("L.Chart"));
-        chartTab.Bind(ToggleButton.IsCheckedProperty, new Binding("SelectedTab") { Converter = TabIndex.Three });
+        chartTab.Bind(ToggleButton.IsCheckedProperty, new Binding("SelectedTab") { Converter = ViewModels.TabIndex.Three });
         tabs.Children.Add(chartTab);
 
         // Status area
@@ -145,7 +145,7 @@ public partial class MasterPanelView : UserControl
         };
         // Every page sits in the same Panel cell and overlaps; only this visibility binding keeps
         // the pages from drawing on top of each other.
-        registersPage.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("SelectedTab") { Converter = TabIndex.Zero });
+        registersPage.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("SelectedTab") { Converter = ViewModels.TabIndex.Zero });
         content.Children.Add(registersPage);
 
         // Column widths here must match the row template built by BuildRoot, or header captions
@@ -262,7 +262,7 @@ public partial class MasterPanelView : UserControl
                 new RowDefinition(1, GridUnitType.Star),
             },
         };
-        pollTasksPage.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("SelectedTab") { Converter = TabIndex.One });
+        pollTasksPage.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("SelectedTab") { Converter = ViewModels.TabIndex.One });
         content.Children.Add(pollTasksPage);
 
         // Column 0 (26 px) has no caption and stays blank on purpose; the header columns must
@@ -379,7 +379,7 @@ public partial class MasterPanelView : UserControl
         sendPanel.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("DataContext.SelectedTab")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MasterPanelView) },
-            Converter = TabIndex.Two,
+            Converter = ViewModels.TabIndex.Two,
         });
         content.Children.Add(sendPanel);
 
@@ -391,7 +391,7 @@ public partial class MasterPanelView : UserControl
         chartPanel.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("DataContext.SelectedTab")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MasterPanelView) },
-            Converter = TabIndex.Three,
+            Converter = ViewModels.TabIndex.Three,
         });
         content.Children.Add(chartPanel);
 

@@ -33,6 +33,9 @@ public partial class SessionSideView : UserControl
         if (loadXaml) AvaloniaXamlLoader.Load(this);
     }
 
+    /// <summary>Built in code: the services' root object is this view, where FindConverter looks.</summary>
+    public SessionSideView() => BuildView(new CompiledAvaloniaXaml.XamlIlContext.Context<SessionSideView>(null, this), this);
+
     private partial class SessionRowBuilders
     {
         public static object BuildAccentRow(IServiceProvider serviceProvider)
@@ -155,5 +158,43 @@ public partial class SessionSideView : UserControl
 
             return row;
         }
+
+        /// <summary>A note row of the answer: the field it is about, then the note.</summary>
+        public static object BuildContent(IServiceProvider serviceProvider)
+        {
+            var row = new Border
+            {
+                Height = 26,
+                BorderThickness = new Thickness(0, 0, 0, 1),
+            };
+            row[!Border.BorderBrushProperty] = new DynamicResourceExtension("FbRowLine");
+
+            var dock = new DockPanel { VerticalAlignment = VerticalAlignment.Center };
+            row.Child = dock;
+
+            var field = new TextBlock
+            {
+                FontSize = 10,
+                Margin = new Thickness(0, 0, 10, 0),
+            };
+            dock.Children.Add(field);
+            field[!TextBlock.TextProperty] = new Binding("Field");
+            field.Classes.Add("mono");
+            field[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("FbBlue");
+
+            var text = new TextBlock
+            {
+                FontSize = 11.5,
+                TextTrimming = TextTrimming.CharacterEllipsis,
+            };
+            dock.Children.Add(text);
+            text[!TextBlock.TextProperty] = new Binding("Text");
+            text[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("FbGraphite");
+
+            return row;
+        }
     }
 }
+
+/// <summary>Which side of the window a session panel stands on.</summary>
+public enum SessionSide { Left, Right }

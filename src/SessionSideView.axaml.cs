@@ -26,8 +26,8 @@ public partial class SessionSideView : UserControl
         var resources = (ResourceDictionary)view.Resources;
         // A deferred entry runs its factory on the first lookup of the key, not when the view is
         // built.
-        resources.AddDeferred("FieldBrush", provider => SessionRowBuilders.Build_1(provider!));
-        resources.AddDeferred("FieldTint", provider => SessionRowBuilders.Build_2(provider!));
+        resources.AddDeferred("FieldBrush", provider => SessionRowBuilders.CreateFieldKindConverter(provider!));
+        resources.AddDeferred("FieldTint", provider => SessionRowBuilders.CreateTintedFieldKindConverter(provider!));
 
         // The root has three rows, but only row 0 (inspector) and row 1 (assistant) are filled
         // here. The assistant takes the star row, so it gets whatever height the inspector leaves.
@@ -75,8 +75,8 @@ public partial class SessionSideView : UserControl
         var bytes = new ItemsControl
         {
             Margin = new Thickness(0, 0, 0, 12),
-            ItemsPanel = new FuncTemplate<Panel?>(() => SessionRowBuilders.Build_3(services) as Panel),
-            ItemTemplate = new FuncDataTemplate<ByteCellViewModel>((_, _) => SessionRowBuilders.Build_4(services) as Control)
+            ItemsPanel = new FuncTemplate<Panel?>(() => SessionRowBuilders.CreateUniformGrid(services) as Panel),
+            ItemTemplate = new FuncDataTemplate<ByteCellViewModel>((_, _) => SessionRowBuilders.CreateStatusBorder(services) as Control)
         };
         BindPath(bytes, ItemsControl.ItemsSourceProperty, "Bytes");
         BindPath(bytes, Visual.IsVisibleProperty, "HasSelection");
@@ -84,7 +84,7 @@ public partial class SessionSideView : UserControl
         var fields = new ItemsControl
         {
             Margin = new Thickness(0, 0, 0, 11),
-            ItemTemplate = new FuncDataTemplate<FieldRowViewModel>((_, _) => SessionRowBuilders.Build_5(services) as Control)
+            ItemTemplate = new FuncDataTemplate<FieldRowViewModel>((_, _) => SessionRowBuilders.CreateRowBorder(services) as Control)
         };
         BindPath(fields, ItemsControl.ItemsSourceProperty, "Fields");
         BindPath(fields, Visual.IsVisibleProperty, "HasSelection");
@@ -282,6 +282,12 @@ public partial class SessionSideView : UserControl
         BindResource(question, TextBox.WatermarkProperty, "L.AiAsk");
         // TextBox's background is set through the property declared on TemplatedControl.
         BindResource(question, Avalonia.Controls.Primitives.TemplatedControl.BackgroundProperty, "FbAsh");
+        // Enter asks, like the explain button.
+        question.KeyDown += (_, e) =>
+        {
+            if (e.Key == Avalonia.Input.Key.Enter && question.DataContext is SessionViewModel vm)
+                vm.Assistant.ExplainCommand.Execute(null);
+        };
 
         var trialLabel = new TextBlock
         {

@@ -1,0 +1,110 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.Linq;
+using System.IO.Ports;
+using System.Threading;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Fieldbench.Core.Master;
+using Fieldbench.Core.Modbus;
+using Fieldbench.Core.Transport;
+
+namespace Fieldbench.App.ViewModels;
+
+/// <summary>A request a scan sends to each unit.</summary>
+public sealed record ScanProbe(string Label, byte[] Pdu);
+
+/// <summary>Scans a range of unit ids on the session's connection for units that answer.</summary>
+public partial class ScanViewModel : ObservableObject
+{
+    private static readonly int[] SweepBauds = { 9600, 19200, 38400, 57600, 115200 };
+    private readonly SessionViewModel _session;
+    private CancellationTokenSource? _scan;
+
+    public ScanViewModel(SessionViewModel session)
+    {
+        _session = session;
+        _selectedProbe = Probes[0];
+    }
+
+    public ScanProbe[] Probes { get; } =
+    {
+        new("FC03 · read holding 0", ModbusPdu.Read(Area.Holding, 0, 1)),
+        new("FC04 · read input 0", ModbusPdu.Read(Area.Input, 0, 1)),
+        new("FC01 · read coil 0", ModbusPdu.Read(Area.Coils, 0, 1)),
+        new("FC11 · report slave id", ModbusPdu.ReportSlaveId()),
+    };
+
+    public int[] Timeouts { get; } = { 50, 100, 200, 500, 1000 };
+    public ObservableCollection<ScanHit> Hits { get; } = new();
+
+    [ObservableProperty] private int _from = 1;
+    [ObservableProperty] private int _to = 247;
+    [ObservableProperty] private ScanProbe _selectedProbe;
+    [ObservableProperty] private int _selectedTimeout = 200;
+    [ObservableProperty] private bool _sweep;
+    [ObservableProperty] private bool _isScanning;
+    [ObservableProperty] private double _progress;
+    [ObservableProperty] private string _currentAddress = "";
+    [ObservableProperty] private string _progressText = "";
+
+    public event Action<ScanHit>? OpenAsMasterRequested;
+
+    [RelayCommand]
+    private async Task ToggleScan()
+    {
+        if (IsScanning) { Stop(); return; }
+        await ScanAsync();
+    }
+
+    public void Stop() => _scan?.Cancel();
+
+    public async Task ScanAsync()
+    {
+        var cts = _scan = new CancellationTokenSource();
+        IsScanning = true;
+        Progress = 0;
+        var clock = Stopwatch.StartNew();
+        int from = Math.Clamp(Math.Min(From, To), 1, 247), to = Math.Clamp(Math.Max(From, To), 1, 247);
+        var serial = _session.Connection as SerialConnection;
+        var original = serial?.Settings;
+        var passes = Sweep && serial != null
+            ? SweepBauds.SelectMany(b => new[] { Parity.None, Parity.Even }, (b, p) => original! with { BaudRate = b, Parity = p }).ToArray()
+            : new SerialSettings?[] { null };
+        var total = passes.Length * (to - from + 1);
+        try
+        {
+            for (var pass = 0; pass < passes.Length && !cts.IsCancellationRequested; pass++)
+            {
+                var settings = passes[pass];
+                if (settings != null) serial!.Reconfigure(settings);
+                var done = pass * (to - from + 1);
+                await Scanner.ScanAsync(_session.Master.Client, from, to, SelectedProbe.Pdu, TimeSpan.FromMilliseconds(SelectedTimeout),
+                    (address, n, _) => Ui.Post(() =>
+                    {
+                        CurrentAddress = $"@{address:00}";
+                        Progress = (double)(done + n) / total;
+                        ProgressText = $"{done + n}/{total} · {clock.Elapsed.TotalSeconds:0.0} s {Ui.Text("L.Elapsed")}";
+                    }),
+                    hit => Ui.Post(() => Hits.Add(settings == null ? hit : hit with { Detail = $"{settings.LineSettings} · {hit.Detail}" })),
+                    cts.Token);
+            }
+        }
+        finally
+        {
+            if (original != null && Sweep) serial!.Reconfigure(original);
+            if (_scan == cts) IsScanning = false;
+        }
+    }
+
+    [RelayCommand]
+    private void OpenAsMaster(ScanHit hit)
+    {
+        Stop();
+        _session.Master.TargetUnit = hit.Address;
+        _session.RoleIndex = (int)Fieldbench.Core.Lenses.SessionRole.Master;
+        OpenAsMasterRequested?.Invoke(hit);
+    }
+}

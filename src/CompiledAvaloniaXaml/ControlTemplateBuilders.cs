@@ -12,12 +12,14 @@ namespace CompiledAvaloniaXaml {
         internal static class ControlTemplateBuilders {
             /// <summary>A segment: the content inside a Border named segBg, which the :checked style tints.</summary>
             public static object BuildSegmentItemTemplate(IServiceProvider services) {
-                return new Border {
+                var segBg = new Border {
                     Name = "segBg",
-                    Background = Brushes.Transparent,
                     Padding = new Thickness(12, 0, 12, 0),
                     Child = Presenter(),
                 };
+                // Template priority, so the :checked style's tint wins over it.
+                segBg.SetValue(Border.BackgroundProperty, Brushes.Transparent, BindingPriority.Template);
+                return segBg;
             }
 
             /// <summary>A page tab: the content above a Border named line, whose bottom edge the :checked style colours.</summary>
@@ -28,8 +30,8 @@ namespace CompiledAvaloniaXaml {
                     Name = "line",
                     Height = 2,
                     BorderThickness = new Thickness(0, 0, 0, 2),
-                    BorderBrush = Brushes.Transparent,
                 };
+                line.SetValue(Border.BorderBrushProperty, Brushes.Transparent, BindingPriority.Template);
                 DockPanel.SetDock(line, Dock.Bottom);
                 return new DockPanel {
                     Background = Brushes.Transparent,

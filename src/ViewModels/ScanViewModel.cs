@@ -66,6 +66,7 @@ public partial class ScanViewModel : ObservableObject
         var cts = _scan = new CancellationTokenSource();
         IsScanning = true;
         Progress = 0;
+        Hits.Clear();
         var clock = Stopwatch.StartNew();
         int from = Math.Clamp(Math.Min(From, To), 1, 247), to = Math.Clamp(Math.Max(From, To), 1, 247);
         var serial = _session.Connection as SerialConnection;

@@ -278,8 +278,9 @@ public partial class SessionViewModel : ObservableObject
     public async Task SendAsync(byte[] data)
     {
         var connection = _connection ?? throw new InvalidOperationException(Ui.Text("L.NoConnection"));
+        var time = DateTime.Now;
         await connection.SendAsync(data);
-        Ui.Post(() => AddFrame(data, DateTime.Now, FrameDirection.Tx));
+        Ui.Post(() => AddFrame(data, time, FrameDirection.Tx));
     }
 
     /// <summary>Takes a frame into the capture: decodes, counts, records, routes and shows it.</summary>

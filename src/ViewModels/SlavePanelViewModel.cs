@@ -69,9 +69,13 @@ public partial class SlaveRowViewModel : ObservableObject
 
     partial void OnGeneratorChanged(GeneratorKind value) => Gen.Kind = value;
 
+    /// <summary>The generator's unrounded value, so slow steps add up on integer types.</summary>
+    public double? Generated { get; set; }
+
     /// <summary>Writes a value into the map (encoded by the tag's type).</summary>
     public void SetValue(double value)
     {
+        Generated = null;
         var words = Type == DataType.Bool ? new[] { (ushort)(value != 0 ? 1 : 0) } : ValueCodec.Encode(value, Type, WordOrder.ABCD);
         for (var i = 0; i < words.Length; i++) _engine.Map.Set(Area, (ushort)(Address + i), words[i]);
         Refresh();
@@ -167,6 +171,10 @@ public partial class SlavePanelViewModel : ObservableObject
         var dt = (now - _lastTick).TotalSeconds;
         _lastTick = now;
         foreach (var row in AllRows.Where(r => r.Generator != GeneratorKind.None))
-            row.SetValue(row.Gen.Next(row.Value, (now - _started).TotalSeconds, dt, _random));
+        {
+            var next = row.Gen.Next(row.Generated ?? row.Value, (now - _started).TotalSeconds, dt, _random);
+            row.SetValue(next);
+            row.Generated = next;
+        }
     }
 }

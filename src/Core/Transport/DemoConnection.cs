@@ -23,6 +23,7 @@ public sealed class DemoDevice : IDisposable
         new() { Kind = GeneratorKind.Random, RandomMin = 95, RandomMax = 105 },
         new() { Kind = GeneratorKind.Increment, IncrementStep = 1, IncrementWrapMin = 0, IncrementWrapMax = 1000 },
     };
+    private readonly double[] _values = new double[Tags.Length];
     private readonly Random _random = new();
     private readonly DateTime _started = DateTime.Now;
     private DateTime _last = DateTime.Now;
@@ -47,9 +48,8 @@ public sealed class DemoDevice : IDisposable
             var now = DateTime.Now;
             for (var i = 0; i < Tags.Length; i++)
             {
-                Engine.Map.TryGet(Area.Holding, Tags[i].Address, out var current);
-                var next = _generators[i].Next(current, (now - _started).TotalSeconds, (now - _last).TotalSeconds, _random);
-                Engine.Map.Set(Area.Holding, Tags[i].Address, ValueCodec.Encode(next, DataType.U16, WordOrder.ABCD)[0]);
+                _values[i] = _generators[i].Next(_values[i], (now - _started).TotalSeconds, (now - _last).TotalSeconds, _random);
+                Engine.Map.Set(Area.Holding, Tags[i].Address, ValueCodec.Encode(_values[i], DataType.U16, WordOrder.ABCD)[0]);
             }
             _last = now;
         }

@@ -20,7 +20,7 @@ public class AiGatewayClientTests
         new("12:00:00.050", "RX", "01 83 02 C0 F1", null, "warning"),
     };
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
@@ -29,7 +29,7 @@ public class AiGatewayClientTests
         return port;
     }
 
-    private sealed class OneShot : IDisposable
+    internal sealed class OneShot : IDisposable
     {
         private readonly HttpListener _listener = new();
         public string Url { get; }

@@ -159,40 +159,8 @@ public partial class SessionSideView : UserControl
             return row;
         }
 
-        /// <summary>A note row of the answer: the field it is about, then the note.</summary>
-        public static object BuildContent(IServiceProvider serviceProvider)
-        {
-            var row = new Border
-            {
-                Height = 26,
-                BorderThickness = new Thickness(0, 0, 0, 1),
-            };
-            row[!Border.BorderBrushProperty] = new DynamicResourceExtension("FbRowLine");
-
-            var dock = new DockPanel { VerticalAlignment = VerticalAlignment.Center };
-            row.Child = dock;
-
-            var field = new TextBlock
-            {
-                FontSize = 10,
-                Margin = new Thickness(0, 0, 10, 0),
-            };
-            dock.Children.Add(field);
-            field[!TextBlock.TextProperty] = new Binding("Field");
-            field.Classes.Add("mono");
-            field[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("FbBlue");
-
-            var text = new TextBlock
-            {
-                FontSize = 11.5,
-                TextTrimming = TextTrimming.CharacterEllipsis,
-            };
-            dock.Children.Add(text);
-            text[!TextBlock.TextProperty] = new Binding("Text");
-            text[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("FbGraphite");
-
-            return row;
-        }
+        /// <summary>A note row of the answer: the field it is about, then the note (a plain row).</summary>
+        public static object BuildContent(IServiceProvider serviceProvider) => BuildPlainRow(serviceProvider);
     }
 }
 

@@ -13,7 +13,8 @@ public sealed record AiCauseRow(string Code, string Label, string ValueText, dou
 
 public sealed record AiCheckRow(string Code, string Label, string ValueText);
 
-public sealed record FieldNoteViewModel(string Field, string Text);
+/// <summary>A note on one field: the field as its code, the note as its label.</summary>
+public sealed record FieldNoteViewModel(string Code, string Label, string ValueText = "");
 
 /// <summary>The AI EXPLAIN panel: asks the gateway to explain frames and shows its answer.</summary>
 public partial class AssistantViewModel : ObservableObject

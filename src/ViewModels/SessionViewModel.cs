@@ -5,8 +5,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Fieldbench.Core.Lenses;
@@ -32,7 +32,6 @@ public partial class SessionViewModel : ObservableObject
     private long _txBytes, _rxBytes;
     private StreamWriter? _recorder;
     private string? _recordPath;
-    private readonly Timer _fpsTimer;
 
     public SessionViewModel(IDialogService? dialogs = null)
     {
@@ -44,7 +43,7 @@ public partial class SessionViewModel : ObservableObject
         Master = new MasterPanelViewModel(this, Send);
         Slave = new SlavePanelViewModel(this);
         _activeDecoder = new ModbusRtuLens();
-        _fpsTimer = new Timer(_ => Ui.Post(UpdateFps), null, 1000, 1000);
+        DispatcherTimer.Run(() => { UpdateFps(); return true; }, TimeSpan.FromSeconds(1));
     }
 
     public IDialogService? Dialogs { get; set; }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
-using System.Threading;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Fieldbench.Core.Lenses;
@@ -120,7 +120,6 @@ public partial class SlavePanelViewModel : ObservableObject
     private readonly Random _random = new();
     private readonly DateTime _started = DateTime.Now;
     private DateTime _lastTick = DateTime.Now;
-    private readonly Timer _timer;
 
     public SlavePanelViewModel(SessionViewModel session)
     {
@@ -130,7 +129,7 @@ public partial class SlavePanelViewModel : ObservableObject
             foreach (var row in AllRows.Where(r => r.Area == area && address >= r.Address && address < r.Address + ValueCodec.WordCount(r.Type)))
                 row.Refresh();
         });
-        _timer = new Timer(_ => Ui.Post(Tick), null, 200, 200);
+        DispatcherTimer.Run(() => { Tick(); return true; }, TimeSpan.FromMilliseconds(200));
     }
 
     public SlaveEngine Engine { get; } = new();

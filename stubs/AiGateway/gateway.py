@@ -1,7 +1,7 @@
 """Plain stand-in for the paid Fieldbench AI gateway, for local runs and tests only.
 
 It is not the real service: replies are computed by simple rules from what is sent.
-Usage: python3 stubs/AiGateway/gateway.py PORT   (binds 127.0.0.1 only)
+Usage: python3 stubs/AiGateway/gateway.py PORT   (binds 127.0.0.1 only; PORT 0 picks a free one)
 Each run allows 5 explanations and 5 extractions; after that it answers 429 {"error":"quota"}.
 It accepts no subscription key and ignores any key header.
 """
@@ -176,4 +176,6 @@ class Handler(BaseHTTPRequestHandler):
 if __name__ == "__main__":
     if len(sys.argv) != 2 or not sys.argv[1].isdigit():
         sys.exit("usage: python3 gateway.py PORT")
-    HTTPServer(("127.0.0.1", int(sys.argv[1])), Handler).serve_forever()
+    server = HTTPServer(("127.0.0.1", int(sys.argv[1])), Handler)
+    print(f"stand-in AI gateway on http://127.0.0.1:{server.server_address[1]}", flush=True)
+    server.serve_forever()

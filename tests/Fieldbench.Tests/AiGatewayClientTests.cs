@@ -143,22 +143,17 @@ public class AiGatewayClientTests
     {
         var dir = RepoRoot(AppContext.BaseDirectory) ?? RepoRoot(SourceDir());
         Assert.NotNull(dir);
-        int port = FreePort();
         Process? py;
         try
         {
-            py = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(dir!.FullName, "stubs", "AiGateway", "gateway.py"), port.ToString() }, UseShellExecute = false });
+            py = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(dir!.FullName, "stubs", "AiGateway", "gateway.py"), "0" }, UseShellExecute = false, RedirectStandardOutput = true });
         }
         catch (System.ComponentModel.Win32Exception) { return; }
         using var proc = py!;
         try
         {
-            for (int i = 0; i < 50; i++)
-            {
-                try { using var c = new TcpClient(); await c.ConnectAsync(IPAddress.Loopback, port); break; }
-                catch (SocketException) { await Task.Delay(100); }
-            }
-            var client = new AiGatewayClient($"http://127.0.0.1:{port}");
+            var url = (await proc.StandardOutput.ReadLineAsync())!.Split(' ')[^1];
+            var client = new AiGatewayClient(url);
             for (int i = 1; i <= 5; i++)
             {
                 var r = await client.ExplainAsync(Frames, "why?");

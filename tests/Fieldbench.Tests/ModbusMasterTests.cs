@@ -85,7 +85,7 @@ public class ModbusMasterTests
         var master = new ModbusMaster(_ => Task.CompletedTask, false);
         using var cts = new CancellationTokenSource(100);
         var started = DateTime.UtcNow;
-        await Scanner.ScanAsync(master, 1, 247, ModbusPdu.ReportSlaveId(), TimeSpan.FromSeconds(1), (_, _, _) => { }, _ => { }, cts.Token);
-        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(1));
+        await Scanner.ScanAsync(master, 1, 247, ModbusPdu.ReportSlaveId(), TimeSpan.FromSeconds(5), (_, _, _) => { }, _ => { }, cts.Token);
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(3));
     }
 }

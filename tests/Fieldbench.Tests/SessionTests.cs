@@ -65,7 +65,8 @@ public class SessionTests
             await Task.Delay(200);
             other.Write(Hex("01 03 00 00 00 0A C5 CE")); other.Flush();
         }
-        await Until(() => session.Frames.Count == 2);
+        await Until(() => session.Frames.Count >= 2);
+        Assert.Equal(new[] { 8, 8 }, session.Frames.Select(f => f.Bytes.Length));
         Assert.Equal("Read holding 0–9", session.Frames[0].Summary);
         Assert.Equal((FrameStatus.Error, 1), (session.Frames[1].Status, session.ErrorCount));
         session.Disconnect("Disconnected");
@@ -200,6 +201,7 @@ public class SessionTests
         await again.SendFavoriteCommand.ExecuteAsync(favorite);
         await Until(() => session.Frames.Count == 1);
         Assert.Equal(Hex("01 03 00 00 00 02 C4 0B"), session.Frames[0].Bytes);
+        session.Disconnect("Disconnected");
         peer.Close();
         File.Delete(path);
     }

@@ -115,20 +115,20 @@ public partial class MasterPanelViewModel : ObservableObject
     /// <summary>Runs one cycle of a task and hands its reply to the tags it covers.</summary>
     public async Task RunTaskAsync(PollTaskRowViewModel task)
     {
-        var result = await Client.ReadAsync(task.UnitId, task.Area, task.Start, task.Count, Timeout);
+        var result = await Guard(() => Client.ReadAsync(task.UnitId, task.Area, task.Start, task.Count, Timeout));
         var reply = _lastRx;
         task.LastOk = result.Ok;
         task.LastCycleText = result.TimedOut ? Ui.Text("L.Timeout") : $"{result.LatencyMs:0} ms";
         HasResult = true;
-        StatusText = result.Ok ? "OK" : result.TimedOut ? Ui.Text("L.Timeout") : $"EXC {result.ExceptionCode:X2}";
+        StatusText = result.Ok ? "OK" : result.TimedOut ? Ui.Text("L.Timeout")
+            : result.ExceptionCode is { } code ? $"EXC {code:X2}" : result.ErrorText!.ToUpperInvariant();
         StatusDetail = result.Ok ? $"{result.LatencyMs:0} ms" : "@" + task.UnitId;
         var rows = Rows.Where(r => r.UnitId == task.UnitId && r.Area == task.Area
                                    && r.Address >= task.Start && r.Address + r.WordCount <= task.Start + task.Count).ToList();
         if (!result.Ok)
         {
             task.Errors++;
-            var error = result.TimedOut ? Ui.Text("L.Timeout") : ModbusPdu.ExceptionName(result.ExceptionCode ?? 0);
-            foreach (var row in rows) row.Fail(error);
+            foreach (var row in rows) row.Fail(ErrorOf(result));
             return;
         }
         var words = task.Area is Area.Coils or Area.Discrete
@@ -146,11 +146,27 @@ public partial class MasterPanelViewModel : ObservableObject
     /// <summary>Writes an edited engineering value: FC05 for a coil, FC06 for one register, FC16 for two.</summary>
     public async Task<string?> WriteAsync(RegisterRowViewModel row, double value)
     {
-        var result = row.Type == DataType.Bool
-            ? await Client.WriteCoilAsync(row.UnitId, row.Address, value != 0, Timeout)
-            : await Client.WriteRegistersAsync(row.UnitId, row.Address,
-                ValueCodec.Encode(ValueCodec.ToRaw(value, row.Scale), row.Type, row.Order), Timeout);
-        return result.Ok ? null : result.TimedOut ? Ui.Text("L.Timeout") : ModbusPdu.ExceptionName(result.ExceptionCode ?? 0);
+        var result = await Guard(() => row.Type == DataType.Bool
+            ? Client.WriteCoilAsync(row.UnitId, row.Address, value != 0, Timeout)
+            : Client.WriteRegistersAsync(row.UnitId, row.Address,
+                ValueCodec.Encode(ValueCodec.ToRaw(value, row.Scale), row.Type, row.Order), Timeout));
+        return result.Ok ? null : ErrorOf(result);
+    }
+
+    private static string ErrorOf(ModbusResult result) =>
+        result.TimedOut ? Ui.Text("L.Timeout") : result.ExceptionCode is { } code ? ModbusPdu.ExceptionName(code) : result.ErrorText!;
+
+    /// <summary>A request the connection could not send (it went away, say) is a failed result, not a crash.</summary>
+    private static async Task<ModbusResult> Guard(Func<Task<ModbusResult>> request)
+    {
+        try
+        {
+            return await request();
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            return new ModbusResult(false, null, null, false, 0);
+        }
     }
 
     /// <summary>The demo's tags and poll task, matching the simulated slave's map.</summary>

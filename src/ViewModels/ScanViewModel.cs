@@ -80,8 +80,8 @@ public partial class ScanViewModel : ObservableObject
             for (var pass = 0; pass < passes.Length && !cts.IsCancellationRequested; pass++)
             {
                 var settings = passes[pass];
-                if (settings != null) serial!.Reconfigure(settings);
                 var done = pass * (to - from + 1);
+                if (settings != null && !TryReconfigure(serial!, settings)) continue;
                 await Scanner.ScanAsync(_session.Master.Client, from, to, SelectedProbe.Pdu, TimeSpan.FromMilliseconds(SelectedTimeout),
                     (address, n, _) => Ui.Post(() =>
                     {
@@ -93,10 +93,28 @@ public partial class ScanViewModel : ObservableObject
                     cts.Token);
             }
         }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            // The connection went away mid-scan: the scan ends with the hits it has.
+        }
         finally
         {
-            if (original != null && Sweep) serial!.Reconfigure(original);
+            if (original != null && Sweep) TryReconfigure(serial!, original);
             if (_scan == cts) IsScanning = false;
+        }
+    }
+
+    /// <summary>Settings the port refuses are skipped.</summary>
+    private static bool TryReconfigure(SerialConnection serial, SerialSettings settings)
+    {
+        try
+        {
+            serial.Reconfigure(settings);
+            return true;
+        }
+        catch (System.IO.IOException)
+        {
+            return false;
         }
     }
 

@@ -64,6 +64,8 @@ public class RoleTests
         await master.RunTaskAsync(silent);
         Assert.Equal(("TIMEOUT", "TIMEOUT", 1), (silent.LastCycleText, master.StatusText, silent.Errors));
         session.Disconnect("Disconnected");
+        await master.RunTaskAsync(task);
+        Assert.Equal(("FAILED", 1), (master.StatusText, task.Errors));
     }
 
     [AvaloniaFact]
@@ -158,9 +160,10 @@ public class RoleTests
         engine.Map.Define(Area.Holding, 0, 42);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
+        TcpClient? client = null;
         _ = Task.Run(async () =>
         {
-            using var client = await listener.AcceptTcpClientAsync();
+            client = await listener.AcceptTcpClientAsync();
             var s = client.GetStream();
             var buffer = new byte[260];
             int n;
@@ -182,8 +185,10 @@ public class RoleTests
         Assert.Equal((SessionRole.Master, (byte)3, hit), (session.Role, session.Master.TargetUnit, opened.Hit));
         session.Master.AddTaskCommand.Execute(null);
         Assert.Equal("@3 HR 0–9", session.Master.Tasks[0].TargetText);
-        session.Disconnect("Disconnected");
+        client!.Close();
         listener.Stop();
+        await Until(() => session.ConnectionTitle == "Device lost");
+        Assert.False(session.IsConnected);
     }
 
     private sealed class ScanHitHolder { public Fieldbench.Core.Master.ScanHit? Hit; }

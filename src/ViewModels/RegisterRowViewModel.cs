@@ -58,7 +58,7 @@ public partial class RegisterRowViewModel : ObservableObject
     {
         var value = Type == DataType.Bool ? words[0] : ValueCodec.ToEngineering(ValueCodec.Decode(words, Type, Order), Scale);
         Value = value;
-        ValueText = Type == DataType.Bool ? (value != 0 ? "ON" : "OFF") : value.ToString("0.###", CultureInfo.InvariantCulture);
+        ValueText = FormatValue(value, Type);
         RawText = string.Join(' ', words.ToArray().Select(w => w.ToString("X4")));
         ErrorText = null;
         Trend = Trend.Append(value).TakeLast(TrendLength).ToArray();
@@ -77,13 +77,9 @@ public partial class RegisterRowViewModel : ObservableObject
     [RelayCommand]
     private async Task CommitEdit()
     {
-        var text = EditText.Trim();
-        double value;
-        if (Type == DataType.Bool && (text.Equals("on", StringComparison.OrdinalIgnoreCase) || text.Equals("off", StringComparison.OrdinalIgnoreCase)))
-            value = text.Equals("on", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
-        else if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+        if (!TryParseValue(EditText, Type, out var value))
         {
-            ErrorText = "Not a number: " + text;
+            ErrorText = "Not a number: " + EditText.Trim();
             return;
         }
         IsEditing = false;
@@ -91,4 +87,20 @@ public partial class RegisterRowViewModel : ObservableObject
     }
 
     [RelayCommand] private void CancelEdit() => IsEditing = false;
+
+    /// <summary>A value as the tables show it: ON/OFF for bits, else the number.</summary>
+    public static string FormatValue(double value, DataType type) =>
+        type == DataType.Bool ? (value != 0 ? "ON" : "OFF") : value.ToString("0.###", CultureInfo.InvariantCulture);
+
+    /// <summary>Reads an edited value: a number, or ON/OFF for bits.</summary>
+    public static bool TryParseValue(string text, DataType type, out double value)
+    {
+        text = text.Trim();
+        if (type == DataType.Bool && (text.Equals("on", StringComparison.OrdinalIgnoreCase) || text.Equals("off", StringComparison.OrdinalIgnoreCase)))
+        {
+            value = text.Equals("on", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+            return true;
+        }
+        return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+    }
 }

@@ -87,7 +87,7 @@ public partial class SlaveRowViewModel : ObservableObject
         var words = new ushort[ValueCodec.WordCount(Type)];
         for (var i = 0; i < words.Length; i++) _engine.Map.TryGet(Area, (ushort)(Address + i), out words[i]);
         Value = Type == DataType.Bool ? words[0] : ValueCodec.Decode(words, Type, WordOrder.ABCD);
-        ValueText = Type == DataType.Bool ? (Value != 0 ? "ON" : "OFF") : Value.ToString("0.###", CultureInfo.InvariantCulture);
+        ValueText = RegisterRowViewModel.FormatValue(Value, Type);
         RawText = string.Join(' ', words.Select(w => w.ToString("X4")));
     }
 
@@ -101,12 +101,8 @@ public partial class SlaveRowViewModel : ObservableObject
     [RelayCommand]
     private void CommitEdit()
     {
-        var text = EditText.Trim();
-        if (Type == DataType.Bool && (text.Equals("on", StringComparison.OrdinalIgnoreCase) || text.Equals("off", StringComparison.OrdinalIgnoreCase)))
-            SetValue(text.Equals("on", StringComparison.OrdinalIgnoreCase) ? 1 : 0);
-        else if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var v))
-            SetValue(v);
-        else return;
+        if (!RegisterRowViewModel.TryParseValue(EditText, Type, out var value)) return;
+        SetValue(value);
         IsEditing = false;
     }
 

@@ -20,7 +20,7 @@ public sealed class FakeDialogs : IDialogService
 public static class Harness
 {
     /// <summary>Lets the UI thread run until the condition holds (or fails the test after a while).</summary>
-    public static async Task Until(Func<bool> condition, int ms = 4000)
+    public static async Task Until(Func<bool> condition, int ms = 8000)
     {
         var clock = Stopwatch.StartNew();
         while (!condition())

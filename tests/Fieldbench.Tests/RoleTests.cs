@@ -173,7 +173,7 @@ public class RoleTests
         var session = new SessionViewModel(new FakeDialogs());
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         Assert.True(await session.ConnectAsync(() => new TcpClientConnection("127.0.0.1", port), SessionRole.Monitor));
-        var scan = new ScanViewModel(session) { From = 1, To = 10, SelectedTimeout = 50 };
+        var scan = new ScanViewModel(session) { From = 1, To = 10, SelectedTimeout = 200 };
         ScanHitHolder opened = new();
         scan.OpenAsMasterRequested += h => opened.Hit = h;
         await scan.ScanAsync();

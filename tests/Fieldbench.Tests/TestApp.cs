@@ -3,6 +3,8 @@ using Avalonia.Headless;
 using Fieldbench.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(TestAppBuilder))]
+// The UI tests share one dispatcher thread; run one test at a time so none waits on another's work.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Fieldbench.Tests;
 

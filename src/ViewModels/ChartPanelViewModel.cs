@@ -49,7 +49,7 @@ public partial class ChartPanelViewModel : ObservableObject
     [ObservableProperty] private int _revision;
 
     /// <summary>The folder CSV exports go to (the user's documents).</summary>
-    public string ExportFolder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Fieldbench");
+    public string ExportFolder { get; set; } = Ui.DocumentsFolder;
 
     partial void OnWindowChanged(ChartWindow value) => Revision++;
 

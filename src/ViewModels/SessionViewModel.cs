@@ -148,7 +148,7 @@ public partial class SessionViewModel : ObservableObject
     {
         if (value)
         {
-            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Fieldbench");
+            var dir = Ui.DocumentsFolder;
             Directory.CreateDirectory(dir);
             _recordPath = Path.Combine(dir, $"capture-{DateTime.Now:yyyyMMdd-HHmmss}.txt");
             _recorder = new StreamWriter(_recordPath, false, Encoding.UTF8) { AutoFlush = true };

@@ -16,6 +16,11 @@ public static class Ui
     public static string Text(string key) =>
         Application.Current?.TryFindResource(key, out var v) == true && v is string s ? s : key[2..];
 
+    /// <summary>Where captures and exports go: the user's documents folder (home where there is none).</summary>
+    public static string DocumentsFolder => System.IO.Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) is { Length: > 0 } docs
+            ? docs : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Fieldbench");
+
     public static IBrush Brush(string key) =>
         Application.Current?.TryFindResource(key, Application.Current.ActualThemeVariant, out var v) == true && v is IBrush b ? b : Brushes.Gray;
 }

@@ -14,7 +14,7 @@ public static class FrameConverters
 {
     public static readonly IValueConverter Time = new FuncValueConverter<DateTime, string>(t => t.ToString("HH:mm:ss.fff"));
     public static readonly IValueConverter Delta = new FuncValueConverter<double, string>(d => d.ToString(d < 10 ? "0.0" : "0", CultureInfo.InvariantCulture));
-    public static readonly IValueConverter DirText = new FuncValueConverter<Frame?, string>(f => f?.Direction == FrameDirection.Tx ? "TX" : "RX");
+    public static readonly IValueConverter DirText = new FuncValueConverter<Frame?, string>(f => f?.DirText ?? "");
     public static readonly IValueConverter IsNotNull = new FuncValueConverter<object?, bool>(o => o != null);
     public static readonly IValueConverter HexPreview = new FuncValueConverter<Frame?, string>(f =>
         f == null ? "" : string.Join(' ', f.Bytes.Take(32).Select(b => b.ToString("X2"))) + (f.Bytes.Length > 32 ? " …" : ""));

@@ -61,7 +61,7 @@ public partial class AssistantViewModel : ObservableObject
     private async Task ExplainAsync(IReadOnlyList<Frame> frames)
     {
         var request = frames.Select(f => new AiFrame(f.Timestamp.ToString("HH:mm:ss.fff"),
-            f.Direction == FrameDirection.Tx ? "TX" : "RX", f.Hex,
+            f.DirText, f.Hex,
             f.IsDecoded ? f.Summary : null, f.Status.ToString().ToLowerInvariant())).ToList();
         try
         {

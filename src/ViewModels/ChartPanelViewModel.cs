@@ -74,13 +74,14 @@ public partial class ChartPanelViewModel : ObservableObject
     /// <summary>The time span drawn: the window back from the newest sample, or everything.</summary>
     public (DateTime From, DateTime To) Range()
     {
-        var all = Channels.SelectMany(c => c.Samples).Select(s => s.Time).ToList();
-        var to = all.Count > 0 ? all.Max() : DateTime.Now;
+        // Each channel's samples are appended in time order: its first and last bound it.
+        var sampled = Channels.Where(c => c.Samples.Count > 0).ToList();
+        var to = sampled.Count > 0 ? sampled.Max(c => c.Samples[^1].Time) : DateTime.Now;
         var from = Window switch
         {
             ChartWindow.Sixty => to.AddSeconds(-60),
             ChartWindow.TenMin => to.AddMinutes(-10),
-            _ => all.Count > 0 ? all.Min() : to,
+            _ => sampled.Count > 0 ? sampled.Min(c => c.Samples[0].Time) : to,
         };
         return (from, to);
     }

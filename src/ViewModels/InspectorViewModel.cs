@@ -37,7 +37,7 @@ public partial class InspectorViewModel : ObservableObject
             HasNoLens = false;
             return;
         }
-        FrameLabel = $"#{frame.Index} · {(frame.Direction == FrameDirection.Tx ? "TX" : "RX")} · {frame.Bytes.Length} B";
+        FrameLabel = $"#{frame.Index} · {frame.DirText} · {frame.Bytes.Length} B";
         var fields = raw ? new List<FrameField>() : frame.Fields.ToList();
         HasNoLens = fields.Count == 0;
         RawHex = frame.Hex;

@@ -112,9 +112,6 @@ public partial class SessionViewModel : ObservableObject
     public string BufferText => $"{_captured.Count}/{BufferCapacity}";
     public bool IsEmpty => Frames.Count == 0;
 
-    /// <summary>Raised on the UI thread for each frame received or sent, paused or not.</summary>
-    public event Action<Frame>? FrameAdded;
-
     partial void OnSelectedFrameChanged(Frame? value) => Inspector.Show(value, IsRawLens);
     partial void OnActiveDecoderChanged(IFrameLens value)
     {
@@ -293,7 +290,7 @@ public partial class SessionViewModel : ObservableObject
         FrameCount++;
         if (frame.Status == FrameStatus.Error) ErrorCount++;
         _recent.Enqueue(time);
-        _recorder?.WriteLine($"{time:yyyy-MM-dd HH:mm:ss.fff} {(direction == FrameDirection.Tx ? "TX" : "RX")} {frame.Hex}");
+        _recorder?.WriteLine($"{time:yyyy-MM-dd HH:mm:ss.fff} {frame.DirText} {frame.Hex}");
         if (!IsPaused)
         {
             _captured.Add(frame);
@@ -311,7 +308,6 @@ public partial class SessionViewModel : ObservableObject
             Master.OnReceived(frame);
             if (Role == SessionRole.Slave) Slave.OnRequest(frame);
         }
-        FrameAdded?.Invoke(frame);
         return frame;
     }
 

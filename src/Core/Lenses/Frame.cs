@@ -56,9 +56,13 @@ public sealed partial class Frame : ObservableObject
     [ObservableProperty] private string? _tag;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(CanExplain))] private FrameStatus _status;
     [ObservableProperty] private IReadOnlyList<FrameField> _fields = Array.Empty<FrameField>();
-    [ObservableProperty] private bool _isDecoded;
 
     public bool CanExplain => Status != FrameStatus.Ok;
+
+    /// <summary>True when the lens read fields from the bytes.</summary>
+    public bool IsDecoded => Fields.Count > 0;
+
+    public string DirText => Direction == FrameDirection.Tx ? "TX" : "RX";
 
     public void Apply(IFrameLens lens, SessionRole role)
     {
@@ -69,7 +73,6 @@ public sealed partial class Frame : ObservableObject
         Tag = d.Tag;
         Status = d.Status;
         Fields = d.Fields;
-        IsDecoded = d.Fields.Count > 0;
     }
 
     public string Hex => BitConverter.ToString(Bytes).Replace('-', ' ');

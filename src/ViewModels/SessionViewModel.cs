@@ -113,17 +113,19 @@ public partial class SessionViewModel : ObservableObject
     public bool IsEmpty => Frames.Count == 0;
 
     partial void OnSelectedFrameChanged(Frame? value) => Inspector.Show(value, IsRawLens);
-    partial void OnActiveDecoderChanged(IFrameLens value)
-    {
-        foreach (var f in _captured) f.Apply(value, Role);
-        ErrorCount = _captured.Count(f => f.Status == FrameStatus.Error);
-        Inspector.Show(SelectedFrame, IsRawLens);
-        OnPropertyChanged(nameof(ProtocolLensName));
-    }
+    partial void OnActiveDecoderChanged(IFrameLens value) => Redecode();
     partial void OnRoleIndexChanged(int value)
     {
-        foreach (var f in _captured) f.Apply(ActiveDecoder, Role);
+        Redecode();
         Master.OnSessionStateChanged();
+    }
+
+    /// <summary>Reads the captured frames again through the lens, as the role tells requests from replies.</summary>
+    private void Redecode()
+    {
+        foreach (var f in _captured) f.Apply(ActiveDecoder, Role);
+        ErrorCount = _captured.Count(f => f.Status == FrameStatus.Error);
+        Inspector.Show(SelectedFrame, IsRawLens);
     }
     partial void OnFrameGapMsChanged(int value)
     {
@@ -218,12 +220,13 @@ public partial class SessionViewModel : ObservableObject
             ConnectionKind.Demo => null,
             _ => new MbapSplitter(),
         };
+        void Receive(byte[] bytes, DateTime time) => Ui.Post(() => { if (_connection == connection) AddFrame(bytes, time, FrameDirection.Rx); });
         if (_splitter != null)
         {
-            _splitter.FrameReady += (bytes, time) => Ui.Post(() => { if (_connection == connection) AddFrame(bytes, time, FrameDirection.Rx); });
+            _splitter.FrameReady += Receive;
             connection.DataReceived += _splitter.Push;
         }
-        else connection.DataReceived += (bytes, time) => Ui.Post(() => { if (_connection == connection) AddFrame(bytes, time, FrameDirection.Rx); });
+        else connection.DataReceived += Receive;
         connection.Lost += reason => Ui.Post(() => { if (_connection == connection) OnLost(); });
         connection.PeerChanged += () => Ui.Post(() => { if (_connection == connection) UpdateConnectionState(); });
         if (connection is SerialConnection serial) BaudRate = serial.Settings.BaudRate;

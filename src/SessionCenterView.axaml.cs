@@ -13,10 +13,12 @@ public partial class SessionCenterView : UserControl
     {
         InitializeComponent();
         var timeline = this.FindControl<ListBox>("Timeline")!;
-        timeline.SelectionChanged += (_, _) =>
+        timeline.SelectionChanged += (_, e) =>
         {
-            if (DataContext is SessionViewModel vm)
-                vm.SelectedFrames = timeline.SelectedItems!.OfType<Frame>().OrderBy(f => f.Index).ToList();
+            if (DataContext is not SessionViewModel vm) return;
+            vm.SelectedFrames = timeline.SelectedItems!.OfType<Frame>().OrderBy(f => f.Index).ToList();
+            // The inspector follows the frame last added to the selection.
+            if (e.AddedItems.OfType<Frame>().LastOrDefault() is { } added) vm.Inspector.Show(added, vm.IsRawLens);
         };
         DataContextChanged += (_, _) =>
         {

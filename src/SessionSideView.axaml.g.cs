@@ -96,7 +96,7 @@ namespace Fieldbench.App.Views {
                 dock.Children.Add(value);
                 value.Bind(TextBlock.TextProperty, new Binding("Value"));
                 value.FontSize = 11.5;
-                value.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("FbCarbon"));
+                value.Bind(TextBlock.ForegroundProperty, value.GetResourceObservable("FbCarbon"), BindingPriority.Style);
                 value.Margin = new Thickness(0, 0, 8, 0);
                 value.Classes.Add("mono");
                 value.BindClass("bad", new Binding("IsInvalid"), null);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -110,7 +109,7 @@ public partial class ChartPanelViewModel : ObservableObject
             foreach (var s in InWindow(Channels[i]))
             {
                 if (!rows.TryGetValue(s.Time, out var cells)) rows[s.Time] = cells = new string?[Channels.Count];
-                cells[i] = s.Value.ToString(CultureInfo.InvariantCulture);
+                cells[i] = RegisterRowViewModel.FormatValue(s.Value, Channels[i].Source.Type);
             }
         var csv = new StringBuilder("time," + string.Join(',', Channels.Select(c => c.Label.Replace(',', ' '))) + "\n");
         foreach (var (time, cells) in rows)

@@ -101,7 +101,8 @@ public partial class MasterPanelViewModel : ObservableObject
     {
         while (!ct.IsCancellationRequested)
         {
-            var due = Tasks.FirstOrDefault(t => t.IsEnabled && !t.TargetInvalid && t.NextRun <= DateTime.Now);
+            // The longest-overdue task first, so each gets its turn even when a cycle takes its whole interval.
+            var due = Tasks.Where(t => t.IsEnabled && !t.TargetInvalid && t.NextRun <= DateTime.Now).MinBy(t => t.NextRun);
             if (due != null)
             {
                 due.NextRun = DateTime.Now.AddMilliseconds(Math.Max(50, due.IntervalMs));
@@ -117,6 +118,7 @@ public partial class MasterPanelViewModel : ObservableObject
     {
         var result = await Guard(() => Client.ReadAsync(task.UnitId, task.Area, task.Start, task.Count, Timeout));
         var reply = _lastRx;
+        var time = reply?.Timestamp ?? DateTime.Now;
         task.LastOk = result.Ok;
         task.LastCycleText = result.TimedOut ? Ui.Text("L.Timeout") : $"{result.LatencyMs:0} ms";
         HasResult = true;
@@ -139,7 +141,7 @@ public partial class MasterPanelViewModel : ObservableObject
             var offset = row.Address - task.Start;
             if (offset + row.WordCount > words.Length) continue;
             row.Update(words.AsSpan(offset, row.WordCount));
-            Chart.AddSample(row, reply);
+            Chart.AddSample(row, reply, time);
         }
     }
 

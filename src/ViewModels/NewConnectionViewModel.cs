@@ -49,6 +49,8 @@ public partial class NewConnectionViewModel : ObservableObject
 
     public NewConnectionViewModel() => _selectedPort = Ports.FirstOrDefault();
 
+    partial void OnKindIndexChanged(int value) => Error = null;
+
     [RelayCommand] private void Cancel() => Completed?.Invoke(null);
 
     [RelayCommand]

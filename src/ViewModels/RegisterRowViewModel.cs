@@ -14,6 +14,7 @@ public partial class RegisterRowViewModel : ObservableObject
 {
     private const int TrendLength = 40;
     private readonly MasterPanelViewModel _master;
+    private string? _editError;
 
     public RegisterRowViewModel(MasterPanelViewModel master, byte unitId, Area area, ushort address, string tag,
         DataType type = DataType.U16, WordOrder order = WordOrder.ABCD, double scale = 1, string unit = "")
@@ -60,7 +61,7 @@ public partial class RegisterRowViewModel : ObservableObject
         Value = value;
         ValueText = FormatValue(value, Type);
         RawText = string.Join(' ', words.ToArray().Select(w => w.ToString("X4")));
-        ErrorText = null;
+        ErrorText = _editError;
         Trend = Trend.Append(value).TakeLast(TrendLength).ToArray();
     }
 
@@ -70,6 +71,7 @@ public partial class RegisterRowViewModel : ObservableObject
     private void BeginEdit()
     {
         if (!IsWritable) return;
+        _editError = null;
         EditText = Value?.ToString("0.###", CultureInfo.InvariantCulture) ?? "";
         IsEditing = true;
     }
@@ -79,7 +81,9 @@ public partial class RegisterRowViewModel : ObservableObject
     {
         if (!TryParseValue(EditText, Type, out var value))
         {
-            ErrorText = "Not a number: " + EditText.Trim();
+            // Shown on the row (its warning mark) until the row is edited again; nothing is written.
+            ErrorText = _editError = "Not a number: " + EditText.Trim();
+            IsEditing = false;
             return;
         }
         IsEditing = false;

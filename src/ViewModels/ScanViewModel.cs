@@ -40,8 +40,14 @@ public partial class ScanViewModel : ObservableObject
     public int[] Timeouts { get; } = { 50, 100, 200, 500, 1000 };
     public ObservableCollection<ScanHit> Hits { get; } = new();
 
-    [ObservableProperty] private int _from = 1;
-    [ObservableProperty] private int _to = 247;
+    private int _from = 1, _to = 247;
+
+    /// <summary>The first unit id; an emptied field keeps the last value.</summary>
+    public int? From { get => _from; set => SetProperty(ref _from, value ?? _from); }
+
+    /// <summary>The last unit id; an emptied field keeps the last value.</summary>
+    public int? To { get => _to; set => SetProperty(ref _to, value ?? _to); }
+
     [ObservableProperty] private ScanProbe _selectedProbe;
     [ObservableProperty] private int _selectedTimeout = 200;
     [ObservableProperty] private bool _sweep;
@@ -68,7 +74,7 @@ public partial class ScanViewModel : ObservableObject
         Progress = 0;
         Hits.Clear();
         var clock = Stopwatch.StartNew();
-        int from = Math.Clamp(Math.Min(From, To), 1, 247), to = Math.Clamp(Math.Max(From, To), 1, 247);
+        int from = Math.Clamp(Math.Min(_from, _to), 1, 247), to = Math.Clamp(Math.Max(_from, _to), 1, 247);
         var serial = _session.Connection as SerialConnection;
         var original = serial?.Settings;
         var passes = Sweep && serial != null

@@ -56,7 +56,8 @@ public partial class SendPanelViewModel : ObservableObject
         return Convert.FromHexString(digits);
     }
 
-    [RelayCommand]
+    /// <summary>Sends once, starts a cyclic send, or (run again while one runs) stops it.</summary>
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task Send()
     {
         if (IsCyclicRunning) { StopCyclic(); return; }

@@ -26,12 +26,12 @@ public partial class SessionViewModel : ObservableObject
     private readonly Queue<DateTime> _recent = new();
     private IConnection? _connection;
     private IFrameSplitter? _splitter;
-    private Func<IConnection>? _reconnect;
     private DateTime? _lastFrameTime;
     private long _nextIndex = 1;
     private long _txBytes, _rxBytes;
     private StreamWriter? _recorder;
     private string? _recordPath;
+    private IReadOnlyList<Frame> _selectedFrames = Array.Empty<Frame>();
 
     public SessionViewModel(IDialogService? dialogs = null)
     {
@@ -95,8 +95,12 @@ public partial class SessionViewModel : ObservableObject
     [ObservableProperty] private string _txBytesText = "0 B";
     [ObservableProperty] private string _rxBytesText = "0 B";
 
-    /// <summary>The timeline's selected frames, in order (the view sets it).</summary>
-    public IReadOnlyList<Frame> SelectedFrames { get; set; } = Array.Empty<Frame>();
+    /// <summary>The timeline's selected frames, in order (the view sets it); a new selection puts the assistant back to idle.</summary>
+    public IReadOnlyList<Frame> SelectedFrames
+    {
+        get => _selectedFrames;
+        set { _selectedFrames = value; Assistant.HasAnswer = false; }
+    }
 
     public string PortName => _connection?.PortName ?? "—";
     public string FramingText => (_connection as SerialConnection)?.Settings.FramingText ?? "";
@@ -125,7 +129,7 @@ public partial class SessionViewModel : ObservableObject
     {
         foreach (var f in _captured) f.Apply(ActiveDecoder, Role);
         ErrorCount = _captured.Count(f => f.Status == FrameStatus.Error);
-        Inspector.Show(SelectedFrame, IsRawLens);
+        Inspector.Show(Inspector.Frame, IsRawLens);
     }
     partial void OnFrameGapMsChanged(int value)
     {
@@ -179,16 +183,15 @@ public partial class SessionViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private async Task ToggleConnection()
+    private void ToggleConnection()
     {
-        if (_reconnect == null)
+        if (_connection == null)
         {
             var vm = new NewConnectionViewModel();
             vm.Completed += r => { if (r != null) _ = ConnectAsync(r.Open, r.Role, r.Demo); };
             Dialogs?.ShowNewConnection(vm);
         }
-        else if (_connection != null) Disconnect(Ui.Text("L.Disconnected"));
-        else await ConnectAsync(_reconnect, Role);
+        else Disconnect(Ui.Text("L.Disconnected"));
     }
 
     [RelayCommand]
@@ -212,7 +215,6 @@ public partial class SessionViewModel : ObservableObject
             Dialogs?.ShowMessage(Ui.Text("L.Connect"), e.Message);
             return false;
         }
-        _reconnect = open;
         _connection = connection;
         _splitter = connection.Kind switch
         {

@@ -32,7 +32,7 @@ public class RoleTests
     {
         var (session, device) = await MasterOnDemoLink();
         var map = device.Engine.Map;
-        foreach (var (address, value) in new (ushort, ushort)[] { (10, 250), (11, 0xFFFB), (12, 0x4148), (13, 0), (14, 0) })
+        foreach (var (address, value) in new (ushort, ushort)[] { (10, 234), (11, 0xFFFB), (12, 0x4148), (13, 0), (14, 0) })
             map.Define(Area.Holding, address, value);
         var master = session.Master;
         var rows = new[]
@@ -45,17 +45,23 @@ public class RoleTests
         foreach (var row in rows) master.AddRow(row);
         var task = new PollTaskRowViewModel(master, "T", 1, Area.Holding, 10, 5, 500);
         await master.RunTaskAsync(task);
-        Assert.Equal(new[] { "25", "-5", "12.5", "0" }, rows.Select(r => r.ValueText));
+        Assert.Equal(new[] { "23.4", "-5", "12.5", "0" }, rows.Select(r => r.ValueText));
         Assert.Equal(("4148 0000", 1), (rows[2].RawText, rows[2].Trend.Count));
+        master.Chart.ExportFolder = Path.Combine(Path.GetTempPath(), $"fb-csv-{Guid.NewGuid():N}");
+        var csv = File.ReadAllLines(master.Chart.WriteCsv());
+        Assert.Equal(2, csv.Length);
+        Assert.EndsWith(",23.4,-5,12.5,0", csv[1]);
         rows[3].BeginEditCommand.Execute(null);
         rows[3].EditText = "1234";
         await rows[3].CommitEditCommand.ExecuteAsync(null);
         await Until(() => session.Frames.Any(f => f.Function == "06"));
         await master.RunTaskAsync(task);
         Assert.Equal(("1234", (ushort)1234), (rows[3].ValueText, map.TryGet(Area.Holding, 14, out var v) ? v : (ushort)0));
+        rows[3].BeginEditCommand.Execute(null);
         rows[3].EditText = "abc";
         await rows[3].CommitEditCommand.ExecuteAsync(null);
-        Assert.StartsWith("Not a number", rows[3].ErrorText);
+        await master.RunTaskAsync(task);
+        Assert.Equal((false, "Not a number: abc", "1234"), (rows[3].IsEditing, rows[3].ErrorText, rows[3].ValueText));
         master.AddRow(new RegisterRowViewModel(master, 1, Area.Holding, 100, "Missing"));
         var missing = new PollTaskRowViewModel(master, "M", 1, Area.Holding, 100, 1, 500);
         await master.RunTaskAsync(missing);
@@ -66,6 +72,16 @@ public class RoleTests
         session.Disconnect("Disconnected");
         await master.RunTaskAsync(task);
         Assert.Equal(("FAILED", 1), (master.StatusText, task.Errors));
+    }
+
+    [AvaloniaFact]
+    public async Task EveryPollTaskGetsItsTurnWhenNoDeviceAnswers()
+    {
+        var (session, _) = await MasterOnDemoLink();
+        var tasks = Enumerable.Range(1, 3).Select(i => new PollTaskRowViewModel(session.Master, "T" + i, 9, Area.Holding, 0, 1, 1000)).ToList();
+        foreach (var task in tasks) session.Master.Tasks.Add(task);
+        await Until(() => tasks.All(t => t.Errors > 0), 6000);
+        session.Disconnect("Disconnected");
     }
 
     [AvaloniaFact]
@@ -219,6 +235,8 @@ public class RoleTests
         }
         Assert.Equal((true, false, "m1", "4", 1, 1, 1), (assistant.HasAnswer, assistant.HasError, assistant.ModelLabel, assistant.TrialLeft,
             assistant.Causes.Count, assistant.Checks.Count, assistant.Notes.Count));
+        session.SelectedFrames = new[] { frame };
+        Assert.True(assistant.IsIdle);
         using (var gateway = new AiGatewayClientTests.OneShot(429, """{"error":"quota"}"""))
         {
             assistant.Client = new AiGatewayClient(gateway.Url);

@@ -138,6 +138,7 @@ public class SessionTests
         vm.ConnectCommand.Execute(null);
         Assert.Equal((0, "Enter a host."), (completed, vm.Error));
         vm.KindIndex = 0;
+        Assert.Null(vm.Error);
         vm.SelectedPort = null;
         vm.ConnectCommand.Execute(null);
         Assert.Equal(0, completed);
@@ -148,6 +149,19 @@ public class SessionTests
         vm.CancelCommand.Execute(null);
         Assert.Equal(2, completed);
         Assert.Null(result);
+    }
+
+    [AvaloniaFact]
+    public async Task ConnectionButtonDisconnectsThenAsksForANewConnection()
+    {
+        var dialogs = new FakeDialogs();
+        var session = new SessionViewModel(dialogs);
+        Assert.True(await session.ConnectAsync(() => new TcpServerConnection(0), SessionRole.Monitor));
+        session.ToggleConnectionCommand.Execute(null);
+        Assert.Equal(("Disconnected", null), (session.ConnectionTitle, session.Connection));
+        Assert.Empty(dialogs.Shown);
+        session.ToggleConnectionCommand.Execute(null);
+        Assert.IsType<NewConnectionViewModel>(Assert.Single(dialogs.Shown));
     }
 
     [AvaloniaFact]
@@ -177,7 +191,8 @@ public class SessionTests
         var cycling = send.SendCommand.ExecuteAsync(null);
         await Until(() => session.Frames.Count >= 5);
         Assert.True(send.IsCyclicRunning);
-        send.IsCyclic = false;
+        Assert.True(send.SendCommand.CanExecute(null));
+        await send.SendCommand.ExecuteAsync(null);
         await cycling;
         var count = session.FrameCount;
         await Task.Delay(100);
@@ -192,17 +207,22 @@ public class SessionTests
     [AvaloniaFact]
     public async Task FavoritesComeBackAtTheNextStartAndSend()
     {
-        var path = Path.Combine(Path.GetTempPath(), $"fb-fav-{Guid.NewGuid():N}.json");
+        // A fresh account: the application-data folder does not exist yet.
+        var config = Path.Combine(Path.GetTempPath(), $"fb-cfg-{Guid.NewGuid():N}");
+        var original = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
         var (session, peer) = await ServerSession();
-        var first = new SendPanelViewModel(session, path) { Payload = "01 03 00 00 00 02", SelectedChecksum = ChecksumMode.Crc16 };
+        var first = new SendPanelViewModel(session) { Payload = "01 03 00 00 00 02", SelectedChecksum = ChecksumMode.Crc16 };
         first.SaveFavoriteCommand.Execute(null);
-        var again = new SendPanelViewModel(session, path);
+        Assert.True(File.Exists(Path.Combine(config, "Fieldbench", "favorites.json")));
+        var again = new SendPanelViewModel(session);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", original);
         var favorite = Assert.Single(again.Favorites);
         await again.SendFavoriteCommand.ExecuteAsync(favorite);
         await Until(() => session.Frames.Count == 1);
         Assert.Equal(Hex("01 03 00 00 00 02 C4 0B"), session.Frames[0].Bytes);
         session.Disconnect("Disconnected");
         peer.Close();
-        File.Delete(path);
+        Directory.Delete(config, true);
     }
 }

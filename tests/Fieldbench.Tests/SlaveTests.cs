@@ -58,13 +58,14 @@ public class SlaveTests
     }
 
     [Fact]
-    public void Slave_IgnoresOtherUnitsAndBadCrcAndEchoesTcpTransaction()
+    public void Slave_IgnoresOtherUnitsBadCrcAndExceptionResponsesAndEchoesTcpTransaction()
     {
         var s = Slave();
         Assert.Null(s.Handle(ModbusFraming.Rtu(2, ModbusPdu.Read(Area.Holding, 0, 1)), false));
         var bad = ModbusFraming.Rtu(1, ModbusPdu.Read(Area.Holding, 0, 1));
         bad[^1] ^= 1;
         Assert.Null(s.Handle(bad, false));
+        Assert.Null(s.Handle(ModbusFraming.Rtu(1, new byte[] { 0x83, 1 }), false));
         var reply = s.Handle(ModbusFraming.Tcp(0xBEEF, 1, ModbusPdu.Read(Area.Holding, 0, 1)), true)!;
         Assert.Equal(new byte[] { 0xBE, 0xEF, 0, 0, 0, 5, 1, 3, 2, 0, 11 }, reply);
     }

@@ -9,11 +9,12 @@ namespace Fieldbench.Core.Profiles;
 /// <summary>A saved payload of the send panel, with its mode and checksum.</summary>
 public sealed record FavoriteFrame(string Name, string Payload, bool IsHex, ChecksumMode Checksum);
 
-/// <summary>Keeps the favorites in a JSON file in the user's application-data folder.</summary>
+/// <summary>Keeps the favorites in a JSON file in the user's application-data folder (made on the first save).</summary>
 public static class FavoriteStore
 {
     public static string DefaultPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Fieldbench", "favorites.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        "Fieldbench", "favorites.json");
 
     public static List<FavoriteFrame> Load(string path)
     {

@@ -14,10 +14,11 @@ public sealed class SlaveEngine
     /// <summary>Raised for each address a master writes.</summary>
     public event Action<Area, ushort>? Written;
 
-    /// <summary>The reply frame, framed like the request; null when the request is not for this unit, is malformed, or is an RTU broadcast.</summary>
+    /// <summary>The reply frame, framed like the request; null when the request is not for this unit, is malformed, is an
+    /// exception response (another slave's), or is an RTU broadcast.</summary>
     public byte[]? Handle(byte[] requestFrame, bool tcp)
     {
-        if (!ModbusFraming.TryUnwrap(requestFrame, tcp, out var unit, out var pdu, out var tid) || pdu.Length == 0) return null;
+        if (!ModbusFraming.TryUnwrap(requestFrame, tcp, out var unit, out var pdu, out var tid) || pdu.Length == 0 || pdu[0] >= 0x80) return null;
         var broadcast = !tcp && unit == 0;
         if (unit != UnitId && !broadcast) return null;
         var reply = Process(pdu);

@@ -210,6 +210,8 @@ public partial class SessionSideView : UserControl
         // The identify button is shown only while CanIdentify is true. The explain button is
         // always present in the idle panel.
         BindPath(identifyButton, Visual.IsVisibleProperty, "CanIdentify");
+        // Its label goes to the explain command as the request, so the gateway is asked to identify.
+        BindResource(identifyButton, Button.CommandParameterProperty, "L.AiIdentify");
 
         var idlePanel = new StackPanel
         {
@@ -428,8 +430,8 @@ public partial class SessionSideView : UserControl
                 }
             }
         };
-        // Every button made here binds the same command path and passes no parameter. The number
-        // and label only change what is displayed.
+        // Every button made here binds the same command path. The number and label only change what
+        // is displayed; a caller that needs a request sets the parameter.
         BindPath(button, Button.CommandProperty, "Assistant.ExplainCommand");
         return button;
     }

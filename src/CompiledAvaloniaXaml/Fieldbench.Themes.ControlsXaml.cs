@@ -178,10 +178,9 @@ namespace CompiledAvaloniaXaml {
                 }
             });
 
-            // This style is added after the :focus style and sets the same property with the same
-            // selector weight. A box that is both focused and under the pointer therefore shows
-            // FbSilver rather than FbBlue.
-            styles.Add(new Style(x => x.OfType<TextBox>().Class(":pointerover").Template().OfType<Border>().Name("PART_BorderElement")) {
+            // The hover brush skips a focused box, so one that is both focused and under the
+            // pointer keeps FbBlue.
+            styles.Add(new Style(x => x.OfType<TextBox>().Class(":pointerover").Not(y => y.Class(":focus")).Template().OfType<Border>().Name("PART_BorderElement")) {
                 Setters = {
                     new Setter(Border.BorderBrushProperty, new DynamicResourceExtension("FbSilver")),
                 }

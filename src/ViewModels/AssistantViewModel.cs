@@ -42,9 +42,9 @@ public partial class AssistantViewModel : ObservableObject
     public bool IsIdle => !HasAnswer;
     public bool HasError => ErrorText != null;
 
-    /// <summary>Explains the timeline's selected frames, with the question when one is typed.</summary>
+    /// <summary>Explains the timeline's selected frames, with the button's request (identify), else the typed question.</summary>
     [RelayCommand]
-    private Task Explain()
+    private Task Explain(string? ask)
     {
         var frames = _session.SelectedFrames.Count > 0 ? _session.SelectedFrames
             : _session.SelectedFrame is { } one ? new[] { one } : Array.Empty<Frame>();
@@ -53,19 +53,19 @@ public partial class AssistantViewModel : ObservableObject
             ErrorText = Ui.Text("L.AiEmpty");
             return Task.CompletedTask;
         }
-        return ExplainAsync(frames);
+        return ExplainAsync(frames, ask);
     }
 
     public Task ExplainFrameAsync(Frame frame) => ExplainAsync(new[] { frame });
 
-    private async Task ExplainAsync(IReadOnlyList<Frame> frames)
+    private async Task ExplainAsync(IReadOnlyList<Frame> frames, string? ask = null)
     {
         var request = frames.Select(f => new AiFrame(f.Timestamp.ToString("HH:mm:ss.fff"),
             f.DirText, f.Hex,
             f.IsDecoded ? f.Summary : null, f.Status.ToString().ToLowerInvariant())).ToList();
         try
         {
-            var answer = await Client.ExplainAsync(request, string.IsNullOrWhiteSpace(Question) ? null : Question.Trim());
+            var answer = await Client.ExplainAsync(request, ask ?? (string.IsNullOrWhiteSpace(Question) ? null : Question.Trim()));
             ModelLabel = answer.Model;
             Summary = answer.Summary;
             Causes = answer.Causes.Select(c => new AiCauseRow(c.Code, c.Label, c.ValueText, c.Fraction)).ToList();

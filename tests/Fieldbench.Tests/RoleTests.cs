@@ -6,7 +6,9 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Fieldbench.App.ViewModels;
+using Fieldbench.App.Views;
 using Fieldbench.Core.Ai;
 using Fieldbench.Core.Lenses;
 using Fieldbench.Core.Modbus;
@@ -243,5 +245,16 @@ public class RoleTests
             await assistant.ExplainFrameAsync(frame);
         }
         Assert.Equal(("Trial quota exhausted — subscribe for 1000 explanations / month.", "0"), (assistant.ErrorText, assistant.TrialLeft));
+        // The idle panel's identify button asks the gateway to identify the selection.
+        var side = new SessionSideView { DataContext = session };
+        new Avalonia.Controls.Window { Content = side }.Show();
+        var identify = side.GetLogicalDescendants().OfType<Avalonia.Controls.Button>().Single(b =>
+            b.GetLogicalDescendants().OfType<Avalonia.Controls.TextBlock>().Any(t => t.Text == "Identify unknown protocol"));
+        using (var gateway = new AiGatewayClientTests.OneShot(200, answer))
+        {
+            assistant.Client = new AiGatewayClient(gateway.Url);
+            identify.Command!.Execute(identify.CommandParameter);
+            Assert.Contains("Identify unknown protocol", (await gateway.Request).Body);
+        }
     }
 }

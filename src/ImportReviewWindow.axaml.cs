@@ -26,7 +26,7 @@ public partial class ImportReviewWindow : Window
             row.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("FbRowLine"));
             // The "warn" class follows the bound flag, and the style added below gives warned rows
             // the amber background; rows without the class keep the default background.
-            row.BindClass("warn", PathBinding(XamlIlHelpers.aho()), null);
+            row.BindClass("warn", PathBinding(XamlIlHelpers.ImportPointNeedsReview()), null);
             // This style is attached to the row itself, so it applies only to this Border and its
             // subtree.
             row.Styles.Add(new Style(x => x.OfType<Border>().Class("warn"))
@@ -44,7 +44,7 @@ public partial class ImportReviewWindow : Window
 
             var includeBox = new CheckBox { MinHeight = 20 };
             Grid.SetColumn(includeBox, 0);
-            includeBox.Bind(ToggleButton.IsCheckedProperty, PathBinding(XamlIlHelpers.ahr()));
+            includeBox.Bind(ToggleButton.IsCheckedProperty, PathBinding(XamlIlHelpers.ImportPointInclude()));
             grid.Children.Add(includeBox);
 
             var firstField = new TextBox
@@ -57,11 +57,11 @@ public partial class ImportReviewWindow : Window
                 Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
             };
             Grid.SetColumn(firstField, 1);
-            firstField.Bind(TextBox.TextProperty, PathBinding(XamlIlHelpers.ahu()));
+            firstField.Bind(TextBox.TextProperty, PathBinding(XamlIlHelpers.ImportPointAddressText()));
             firstField.Classes.Add("mono");
             // The "bad" class turns the first field's text red through the style below; the second
             // field has no such check.
-            firstField.BindClass("bad", PathBinding(XamlIlHelpers.ahw()), null);
+            firstField.BindClass("bad", PathBinding(XamlIlHelpers.ImportPointAddressInvalid()), null);
             firstField.Styles.Add(new Style(x => x.OfType<TextBox>().Class("bad"))
             {
                 Setters = { new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("FbRed")) },
@@ -78,17 +78,17 @@ public partial class ImportReviewWindow : Window
                 Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
             };
             Grid.SetColumn(secondField, 2);
-            secondField.Bind(TextBox.TextProperty, PathBinding(XamlIlHelpers.ahz()));
+            secondField.Bind(TextBox.TextProperty, PathBinding(XamlIlHelpers.ImportPointName()));
             grid.Children.Add(secondField);
 
-            grid.Children.Add(DetailCell(3, XamlIlHelpers.aib()));
-            grid.Children.Add(DetailCell(4, XamlIlHelpers.aid()));
-            grid.Children.Add(DetailCell(5, XamlIlHelpers.aif()));
-            grid.Children.Add(DetailCell(6, XamlIlHelpers.aih()));
+            grid.Children.Add(DetailCell(3, XamlIlHelpers.ImportPointType()));
+            grid.Children.Add(DetailCell(4, XamlIlHelpers.ImportPointOrder()));
+            grid.Children.Add(DetailCell(5, XamlIlHelpers.ImportPointScaleText()));
+            grid.Children.Add(DetailCell(6, XamlIlHelpers.ImportPointUnit()));
 
             var microCell = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(microCell, 7);
-            microCell.Bind(TextBlock.TextProperty, PathBinding(XamlIlHelpers.aij()));
+            microCell.Bind(TextBlock.TextProperty, PathBinding(XamlIlHelpers.ImportPointAccess()));
             microCell.Classes.Add("micro");
             grid.Children.Add(microCell);
 
@@ -103,10 +103,10 @@ public partial class ImportReviewWindow : Window
             grid.Children.Add(statusPanel);
 
             var okText = new TextBlock { FontSize = 10 };
-            okText.Bind(TextBlock.TextProperty, PathBinding(XamlIlHelpers.ail()));
+            okText.Bind(TextBlock.TextProperty, PathBinding(XamlIlHelpers.ImportPointStatusText()));
             okText.Classes.Add("mono");
             okText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("FbGreen"));
-            okText.Bind(Visual.IsVisibleProperty, PathBinding(XamlIlHelpers.ain()));
+            okText.Bind(Visual.IsVisibleProperty, PathBinding(XamlIlHelpers.ImportPointIsReady()));
             statusPanel.Children.Add(okText);
 
             var pill = new Border
@@ -117,13 +117,13 @@ public partial class ImportReviewWindow : Window
             pill.Bind(Border.BackgroundProperty, new DynamicResourceExtension("FbAmberTint"));
             // Shown only when the flag that shows okText is false, so exactly one of okText and
             // the pill is visible at any time.
-            pill.Bind(Visual.IsVisibleProperty, PathBinding(XamlIlHelpers.ain(), negate: true));
+            pill.Bind(Visual.IsVisibleProperty, PathBinding(XamlIlHelpers.ImportPointIsReady(), negate: true));
             statusPanel.Children.Add(pill);
 
             var pillText = new TextBlock { FontSize = 10 };
             // Bound to the same status text as okText, so the status reads the same whether it
             // shows in green or inside the amber pill.
-            pillText.Bind(TextBlock.TextProperty, PathBinding(XamlIlHelpers.ail()));
+            pillText.Bind(TextBlock.TextProperty, PathBinding(XamlIlHelpers.ImportPointStatusText()));
             pillText.Classes.Add("mono");
             pillText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("FbAmber"));
             pill.Child = pillText;

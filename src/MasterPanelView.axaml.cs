@@ -58,7 +58,7 @@ public partial class MasterPanelView : UserControl
 
             TextBlock column0Text = AddChild(context, grid, new TextBlock());
             Grid.SetColumn(column0Text, 0);
-            column0Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.alv()));
+            column0Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowAddressText()));
             column0Text.Classes.Add("mono");
             column0Text.FontSize = 11.0;
             column0Text.Bind(TextBlock.ForegroundProperty, ResourceBinding(context, TextBlock.ForegroundProperty, "FbSilver"));
@@ -67,7 +67,7 @@ public partial class MasterPanelView : UserControl
 
             TextBlock column1Text = AddChild(context, grid, new TextBlock());
             Grid.SetColumn(column1Text, 1);
-            column1Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.alx()));
+            column1Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowTag()));
             column1Text.FontSize = 12.0;
             column1Text.Bind(TextBlock.ForegroundProperty, ResourceBinding(context, TextBlock.ForegroundProperty, "FbCarbon"));
             column1Text.VerticalAlignment = VerticalAlignment.Center;
@@ -75,7 +75,7 @@ public partial class MasterPanelView : UserControl
 
             TextBlock column2Text = AddChild(context, grid, new TextBlock());
             Grid.SetColumn(column2Text, 2);
-            column2Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.alz()));
+            column2Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowTypeText()));
             column2Text.Classes.Add("mono");
             column2Text.FontSize = 10.5;
             column2Text.Bind(TextBlock.ForegroundProperty, ResourceBinding(context, TextBlock.ForegroundProperty, "FbSilver"));
@@ -92,12 +92,12 @@ public partial class MasterPanelView : UserControl
             // hits while the row background shows through.
             valueButton.Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
             valueButton.BorderThickness = new Thickness(0.0, 0.0, 0.0, 0.0);
-            valueButton.Bind(Button.CommandProperty, PathBinding(context, Button.CommandProperty, CompiledAvaloniaXaml.XamlIlHelpers.amb()));
+            valueButton.Bind(Button.CommandProperty, PathBinding(context, Button.CommandProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowBeginEditCommand()));
             // The button shows only while the edit-mode flag is false; the edit box below binds
             // the same flag without negation, so exactly one of the two is visible at a time in
             // the shared panel.
-            valueButton.Bind(Visual.IsVisibleProperty, PathBinding(context, Visual.IsVisibleProperty, CompiledAvaloniaXaml.XamlIlHelpers.ame(), negate: true));
-            valueButton.Bind(ToolTip.TipProperty, PathBinding(context, ToolTip.TipProperty, CompiledAvaloniaXaml.XamlIlHelpers.amh()));
+            valueButton.Bind(Visual.IsVisibleProperty, PathBinding(context, Visual.IsVisibleProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowIsEditing(), negate: true));
+            valueButton.Bind(ToolTip.TipProperty, PathBinding(context, ToolTip.TipProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowErrorText()));
             valueButton.HorizontalAlignment = HorizontalAlignment.Left;
 
             StackPanel valueStack = new StackPanel();
@@ -117,11 +117,11 @@ public partial class MasterPanelView : UserControl
             // The warning mark is tied to the same value as the button's tooltip, so it appears
             // only when that tooltip value is non-null; any non-null value, even empty text, shows
             // it.
-            warningText.Bind(Visual.IsVisibleProperty, PathBinding(context, Visual.IsVisibleProperty, CompiledAvaloniaXaml.XamlIlHelpers.amh(), converter: FrameConverters.IsNotNull));
+            warningText.Bind(Visual.IsVisibleProperty, PathBinding(context, Visual.IsVisibleProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowErrorText(), converter: FrameConverters.IsNotNull));
             EndChild(context, warningText);
 
             TextBlock valueText = AddChild(context, valueStack, new TextBlock());
-            valueText.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.amj()));
+            valueText.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowValueText()));
             valueText.FontSize = 12.0;
             valueText.FontWeight = FontWeight.Medium;
             valueText.Bind(TextBlock.ForegroundProperty, ResourceBinding(context, TextBlock.ForegroundProperty, "FbCarbon"));
@@ -130,7 +130,7 @@ public partial class MasterPanelView : UserControl
             EndChild(context, valueText);
 
             TextBlock unitText = AddChild(context, valueStack, new TextBlock());
-            unitText.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.amn()));
+            unitText.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowUnit()));
             unitText.FontSize = 10.0;
             unitText.Bind(TextBlock.ForegroundProperty, ResourceBinding(context, TextBlock.ForegroundProperty, "FbSilver"));
             // Bottom alignment with a 1-pixel margin keeps the smaller unit text near the baseline
@@ -144,10 +144,10 @@ public partial class MasterPanelView : UserControl
             EndChild(context, valueButton);
 
             TextBox editBox = AddChild(context, valuePanel, new TextBox());
-            editBox.Bind(TextBox.TextProperty, PathBinding(context, TextBox.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.amq()));
+            editBox.Bind(TextBox.TextProperty, PathBinding(context, TextBox.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowEditText()));
             // Same flag as the button's visibility, not negated; changing one binding without the
             // other lets both show or neither.
-            editBox.Bind(Visual.IsVisibleProperty, PathBinding(context, Visual.IsVisibleProperty, CompiledAvaloniaXaml.XamlIlHelpers.ame()));
+            editBox.Bind(Visual.IsVisibleProperty, PathBinding(context, Visual.IsVisibleProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowIsEditing()));
             // Minimum and height both 24 so the editor fits inside the row without changing its
             // height.
             editBox.MinHeight = 24.0;
@@ -167,13 +167,13 @@ public partial class MasterPanelView : UserControl
             trend.Width = 64.0;
             trend.Height = 16.0;
             trend.HorizontalAlignment = HorizontalAlignment.Left;
-            trend.Bind(Sparkline.ValuesProperty, PathBinding(context, Sparkline.ValuesProperty, CompiledAvaloniaXaml.XamlIlHelpers.ams()));
+            trend.Bind(Sparkline.ValuesProperty, PathBinding(context, Sparkline.ValuesProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowTrend()));
             trend.Bind(Sparkline.StrokeProperty, ResourceBinding(context, Sparkline.StrokeProperty, "FbBlue"));
             EndChild(context, trend);
 
             TextBlock column5Text = AddChild(context, grid, new TextBlock());
             Grid.SetColumn(column5Text, 5);
-            column5Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.amu()));
+            column5Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowRawText()));
             column5Text.Classes.Add("mono");
             column5Text.FontSize = 10.5;
             column5Text.Bind(TextBlock.ForegroundProperty, ResourceBinding(context, TextBlock.ForegroundProperty, "FbSilver"));
@@ -182,7 +182,7 @@ public partial class MasterPanelView : UserControl
 
             TextBlock column6Text = AddChild(context, grid, new TextBlock());
             Grid.SetColumn(column6Text, 6);
-            column6Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.amw()));
+            column6Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowAccessText()));
             column6Text.VerticalAlignment = VerticalAlignment.Center;
             column6Text.Classes.Add("micro");
             AddEditableStyle(context, column6Text);
@@ -253,7 +253,7 @@ public partial class MasterPanelView : UserControl
         {
             // The class toggles with a bound flag, so the blue foreground below applies only while
             // that flag is true and the resource colour set on the element applies otherwise.
-            textBlock.BindClass("editable", PathBinding(context, "class:editable", CompiledAvaloniaXaml.XamlIlHelpers.aml()), null);
+            textBlock.BindClass("editable", PathBinding(context, "class:editable", CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowIsWritable()), null);
 
             Style style = new Style();
             context.PushParent(style);
@@ -266,7 +266,7 @@ public partial class MasterPanelView : UserControl
             setter.Property = TextBlock.ForegroundProperty;
             // A dynamic resource lookup, so the colour follows theme changes at run time instead
             // of being fixed when the row is built.
-            setter.Value = ResourceBinding(context, CompiledAvaloniaXaml.XamlIlHelpers.aej(), "FbBlueOn");
+            setter.Value = ResourceBinding(context, CompiledAvaloniaXaml.XamlIlHelpers.EditableForegroundProperty(), "FbBlueOn");
             context.PopParent();
             style.Add(setter);
             context.PopParent();

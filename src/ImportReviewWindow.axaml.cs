@@ -47,7 +47,7 @@ public partial class ImportReviewWindow : Window
             includeBox.Bind(ToggleButton.IsCheckedProperty, PathBinding(XamlIlHelpers.ImportPointInclude()));
             grid.Children.Add(includeBox);
 
-            var firstField = new TextBox
+            var addressBox = new TextBox
             {
                 MinHeight = 24,
                 Height = 24,
@@ -56,19 +56,19 @@ public partial class ImportReviewWindow : Window
                 BorderThickness = new Thickness(0, 0, 0, 0),
                 Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
             };
-            Grid.SetColumn(firstField, 1);
-            firstField.Bind(TextBox.TextProperty, PathBinding(XamlIlHelpers.ImportPointAddressText()));
-            firstField.Classes.Add("mono");
-            // The "bad" class turns the first field's text red through the style below; the second
-            // field has no such check.
-            firstField.BindClass("bad", PathBinding(XamlIlHelpers.ImportPointAddressInvalid()), null);
-            firstField.Styles.Add(new Style(x => x.OfType<TextBox>().Class("bad"))
+            Grid.SetColumn(addressBox, 1);
+            addressBox.Bind(TextBox.TextProperty, PathBinding(XamlIlHelpers.ImportPointAddressText()));
+            addressBox.Classes.Add("mono");
+            // The "bad" class turns the address text red through the style below; the name box has
+            // no such check.
+            addressBox.BindClass("bad", PathBinding(XamlIlHelpers.ImportPointAddressInvalid()), null);
+            addressBox.Styles.Add(new Style(x => x.OfType<TextBox>().Class("bad"))
             {
                 Setters = { new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("FbRed")) },
             });
-            grid.Children.Add(firstField);
+            grid.Children.Add(addressBox);
 
-            var secondField = new TextBox
+            var nameBox = new TextBox
             {
                 MinHeight = 24,
                 Height = 24,
@@ -77,20 +77,20 @@ public partial class ImportReviewWindow : Window
                 BorderThickness = new Thickness(0, 0, 0, 0),
                 Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
             };
-            Grid.SetColumn(secondField, 2);
-            secondField.Bind(TextBox.TextProperty, PathBinding(XamlIlHelpers.ImportPointName()));
-            grid.Children.Add(secondField);
+            Grid.SetColumn(nameBox, 2);
+            nameBox.Bind(TextBox.TextProperty, PathBinding(XamlIlHelpers.ImportPointName()));
+            grid.Children.Add(nameBox);
 
             grid.Children.Add(DetailCell(3, XamlIlHelpers.ImportPointType()));
             grid.Children.Add(DetailCell(4, XamlIlHelpers.ImportPointOrder()));
             grid.Children.Add(DetailCell(5, XamlIlHelpers.ImportPointScaleText()));
             grid.Children.Add(DetailCell(6, XamlIlHelpers.ImportPointUnit()));
 
-            var microCell = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-            Grid.SetColumn(microCell, 7);
-            microCell.Bind(TextBlock.TextProperty, PathBinding(XamlIlHelpers.ImportPointAccess()));
-            microCell.Classes.Add("micro");
-            grid.Children.Add(microCell);
+            var accessCell = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(accessCell, 7);
+            accessCell.Bind(TextBlock.TextProperty, PathBinding(XamlIlHelpers.ImportPointAccess()));
+            accessCell.Classes.Add("micro");
+            grid.Children.Add(accessCell);
 
             // A Panel stacks its children in one cell, so okText and the pill share column 8 and
             // are told apart only by visibility.

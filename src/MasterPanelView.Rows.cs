@@ -32,7 +32,7 @@ public partial class MasterPanelView
             new(c, (MasterPanelView)((IRootObjectProvider)c.GetService(typeof(IRootObjectProvider))!).RootObject);
 
         /// <summary>The poll-task row, in the header's eight columns.</summary>
-        public static object BuildView(IServiceProvider c)
+        public static object BuildPollTaskRow(IServiceProvider c)
         {
             var grid = new Grid
             {

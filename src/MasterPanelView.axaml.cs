@@ -14,7 +14,6 @@ using Avalonia.Styling;
 using Fieldbench.App.Controls;
 using Fieldbench.App.Converters;
 using System;
-using System.ComponentModel;
 
 namespace Fieldbench.App.Views;
 
@@ -22,13 +21,12 @@ public partial class MasterPanelView : UserControl
 {
     private partial class ViewTreeBuilder
     {
-        public static object BuildRoot(IServiceProvider c)
+        public static object BuildRegisterRow(IServiceProvider c)
         {
             CompiledAvaloniaXaml.XamlIlContext.Context<MasterPanelView> context = CreateContext(c);
-            context.IntermediateRoot = new Border();
-            object rootObject = context.IntermediateRoot;
-            ((ISupportInitialize)rootObject).BeginInit();
-            Border root = (Border)rootObject;
+            Border root = new Border();
+            context.IntermediateRoot = root;
+            root.BeginInit();
             context.PushParent(root);
             // Fixed row height of 29 including the 1-pixel bottom line, leaving 28 for the
             // content.
@@ -37,7 +35,7 @@ public partial class MasterPanelView : UserControl
             root.BorderThickness = new Thickness(0.0, 0.0, 0.0, 1.0);
 
             Grid grid = new Grid();
-            ((ISupportInitialize)grid).BeginInit();
+            grid.BeginInit();
             root.Child = grid;
             context.PushParent(grid);
             grid.Margin = new Thickness(14.0, 0.0, 14.0, 0.0);
@@ -56,31 +54,31 @@ public partial class MasterPanelView : UserControl
             };
             grid.VerticalAlignment = VerticalAlignment.Center;
 
-            TextBlock column0Text = AddChild(context, grid, new TextBlock());
-            Grid.SetColumn(column0Text, 0);
-            column0Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowAddressText()));
-            column0Text.Classes.Add("mono");
-            column0Text.FontSize = 11.0;
-            column0Text.Bind(TextBlock.ForegroundProperty, ResourceBinding(context, TextBlock.ForegroundProperty, "FbSilver"));
-            column0Text.VerticalAlignment = VerticalAlignment.Center;
-            EndChild(context, column0Text);
+            TextBlock addressText = AddChild(context, grid, new TextBlock());
+            Grid.SetColumn(addressText, 0);
+            addressText.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowAddressText()));
+            addressText.Classes.Add("mono");
+            addressText.FontSize = 11.0;
+            addressText.Bind(TextBlock.ForegroundProperty, ResourceBinding(context, TextBlock.ForegroundProperty, "FbSilver"));
+            addressText.VerticalAlignment = VerticalAlignment.Center;
+            EndChild(context, addressText);
 
-            TextBlock column1Text = AddChild(context, grid, new TextBlock());
-            Grid.SetColumn(column1Text, 1);
-            column1Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowTag()));
-            column1Text.FontSize = 12.0;
-            column1Text.Bind(TextBlock.ForegroundProperty, ResourceBinding(context, TextBlock.ForegroundProperty, "FbCarbon"));
-            column1Text.VerticalAlignment = VerticalAlignment.Center;
-            EndChild(context, column1Text);
+            TextBlock tagText = AddChild(context, grid, new TextBlock());
+            Grid.SetColumn(tagText, 1);
+            tagText.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowTag()));
+            tagText.FontSize = 12.0;
+            tagText.Bind(TextBlock.ForegroundProperty, ResourceBinding(context, TextBlock.ForegroundProperty, "FbCarbon"));
+            tagText.VerticalAlignment = VerticalAlignment.Center;
+            EndChild(context, tagText);
 
-            TextBlock column2Text = AddChild(context, grid, new TextBlock());
-            Grid.SetColumn(column2Text, 2);
-            column2Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowTypeText()));
-            column2Text.Classes.Add("mono");
-            column2Text.FontSize = 10.5;
-            column2Text.Bind(TextBlock.ForegroundProperty, ResourceBinding(context, TextBlock.ForegroundProperty, "FbSilver"));
-            column2Text.VerticalAlignment = VerticalAlignment.Center;
-            EndChild(context, column2Text);
+            TextBlock typeText = AddChild(context, grid, new TextBlock());
+            Grid.SetColumn(typeText, 2);
+            typeText.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowTypeText()));
+            typeText.Classes.Add("mono");
+            typeText.FontSize = 10.5;
+            typeText.Bind(TextBlock.ForegroundProperty, ResourceBinding(context, TextBlock.ForegroundProperty, "FbSilver"));
+            typeText.VerticalAlignment = VerticalAlignment.Center;
+            EndChild(context, typeText);
 
             Panel valuePanel = AddChild(context, grid, new Panel());
             Grid.SetColumn(valuePanel, 3);
@@ -101,7 +99,7 @@ public partial class MasterPanelView : UserControl
             valueButton.HorizontalAlignment = HorizontalAlignment.Left;
 
             StackPanel valueStack = new StackPanel();
-            ((ISupportInitialize)valueStack).BeginInit();
+            valueStack.BeginInit();
             // The stack is attached as button content rather than through AddChild because a
             // button is not a panel; it still needs its own push, pop and init calls below.
             valueButton.Content = valueStack;
@@ -140,7 +138,7 @@ public partial class MasterPanelView : UserControl
             EndChild(context, unitText);
 
             context.PopParent();
-            ((ISupportInitialize)valueStack).EndInit();
+            valueStack.EndInit();
             EndChild(context, valueButton);
 
             TextBox editBox = AddChild(context, valuePanel, new TextBox());
@@ -157,7 +155,7 @@ public partial class MasterPanelView : UserControl
             editBox.HorizontalAlignment = HorizontalAlignment.Left;
             // Handled on Direct and Bubble routes, so keys from inner parts of the text box also
             // reach the view's handler; handled events are not received.
-            editBox.AddHandler(InputElement.KeyDownEvent, new EventHandler<KeyEventArgs>(context.RootObject.OnEditKeyDown), RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
+            editBox.AddHandler(InputElement.KeyDownEvent, context.RootObject.OnEditKeyDown, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
             EndChild(context, editBox);
 
             EndChild(context, valuePanel);
@@ -171,31 +169,31 @@ public partial class MasterPanelView : UserControl
             trend.Bind(Sparkline.StrokeProperty, ResourceBinding(context, Sparkline.StrokeProperty, "FbBlue"));
             EndChild(context, trend);
 
-            TextBlock column5Text = AddChild(context, grid, new TextBlock());
-            Grid.SetColumn(column5Text, 5);
-            column5Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowRawText()));
-            column5Text.Classes.Add("mono");
-            column5Text.FontSize = 10.5;
-            column5Text.Bind(TextBlock.ForegroundProperty, ResourceBinding(context, TextBlock.ForegroundProperty, "FbSilver"));
-            column5Text.VerticalAlignment = VerticalAlignment.Center;
-            EndChild(context, column5Text);
+            TextBlock rawText = AddChild(context, grid, new TextBlock());
+            Grid.SetColumn(rawText, 5);
+            rawText.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowRawText()));
+            rawText.Classes.Add("mono");
+            rawText.FontSize = 10.5;
+            rawText.Bind(TextBlock.ForegroundProperty, ResourceBinding(context, TextBlock.ForegroundProperty, "FbSilver"));
+            rawText.VerticalAlignment = VerticalAlignment.Center;
+            EndChild(context, rawText);
 
-            TextBlock column6Text = AddChild(context, grid, new TextBlock());
-            Grid.SetColumn(column6Text, 6);
-            column6Text.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowAccessText()));
-            column6Text.VerticalAlignment = VerticalAlignment.Center;
-            column6Text.Classes.Add("micro");
-            AddEditableStyle(context, column6Text);
-            EndChild(context, column6Text);
+            TextBlock accessText = AddChild(context, grid, new TextBlock());
+            Grid.SetColumn(accessText, 6);
+            accessText.Bind(TextBlock.TextProperty, PathBinding(context, TextBlock.TextProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowAccessText()));
+            accessText.VerticalAlignment = VerticalAlignment.Center;
+            accessText.Classes.Add("micro");
+            AddEditableStyle(context, accessText);
+            EndChild(context, accessText);
 
             // Pops the grid, then the root border, matching the two pushes at the top; an
             // unmatched push or pop here would leave the context's parent stack wrong for the
             // caller.
             context.PopParent();
-            ((ISupportInitialize)grid).EndInit();
+            grid.EndInit();
             context.PopParent();
-            ((ISupportInitialize)rootObject).EndInit();
-            return rootObject;
+            root.EndInit();
+            return root;
         }
 
         /// <summary>
@@ -204,7 +202,7 @@ public partial class MasterPanelView : UserControl
         /// </summary>
         private static T AddChild<T>(CompiledAvaloniaXaml.XamlIlContext.Context<MasterPanelView> context, Panel panel, T child) where T : Control
         {
-            ((ISupportInitialize)child).BeginInit();
+            child.BeginInit();
             panel.Children.Add(child);
             context.PushParent(child);
             return child;
@@ -216,7 +214,7 @@ public partial class MasterPanelView : UserControl
         private static void EndChild(CompiledAvaloniaXaml.XamlIlContext.Context<MasterPanelView> context, Control child)
         {
             context.PopParent();
-            ((ISupportInitialize)child).EndInit();
+            child.EndInit();
         }
 
         private static IBinding ResourceBinding(CompiledAvaloniaXaml.XamlIlContext.Context<MasterPanelView> context, object targetProperty, string key)

@@ -148,9 +148,9 @@ public partial class MasterPanelView : UserControl
         registersPage.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("SelectedTab") { Converter = ViewModels.TabIndex.Zero });
         content.Children.Add(registersPage);
 
-        // Column widths here must match the row template built by BuildRoot, or header captions
-        // will not line up with row cells; the star column takes whatever width the fixed ones
-        // leave.
+        // Column widths here must match the row template built by BuildRegisterRow, or header
+        // captions will not line up with row cells; the star column takes whatever width the fixed
+        // ones leave.
         var registersHeader = new Grid
         {
             Margin = new Avalonia.Thickness(14, 0, 14, 0),
@@ -238,7 +238,7 @@ public partial class MasterPanelView : UserControl
         {
             DataType = typeof(RegisterRowViewModel),
             Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>(
-                (nint)(delegate*<IServiceProvider, object>)&ViewTreeBuilder.BuildRoot, provider),
+                (nint)(delegate*<IServiceProvider, object>)&ViewTreeBuilder.BuildRegisterRow, provider),
         };
         registersStack.Children.Add(registerList);
 
@@ -266,7 +266,7 @@ public partial class MasterPanelView : UserControl
         content.Children.Add(pollTasksPage);
 
         // Column 0 (26 px) has no caption and stays blank on purpose; the header columns must
-        // track the widths used by the row template built by BuildView.
+        // track the widths used by the row template built by BuildPollTaskRow.
         var pollTasksHeader = new Grid
         {
             Margin = new Avalonia.Thickness(14, 0, 14, 0),
@@ -353,7 +353,7 @@ public partial class MasterPanelView : UserControl
         {
             DataType = typeof(PollTaskRowViewModel),
             Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>(
-                (nint)(delegate*<IServiceProvider, object>)&ViewTreeBuilder.BuildView, provider),
+                (nint)(delegate*<IServiceProvider, object>)&ViewTreeBuilder.BuildPollTaskRow, provider),
         };
         pollTasksStack.Children.Add(pollTaskList);
 

@@ -6,7 +6,7 @@ using Avalonia.Data.Core;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
-using Avalonia.Media.Immutable;
+using Avalonia.Media;
 using Avalonia.Styling;
 using CompiledAvaloniaXaml;
 
@@ -54,7 +54,7 @@ public partial class ImportReviewWindow : Window
                 FontSize = 11,
                 Padding = new Thickness(6, 0, 6, 0),
                 BorderThickness = new Thickness(0, 0, 0, 0),
-                Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+                Background = Brushes.Transparent,
             };
             Grid.SetColumn(addressBox, 1);
             addressBox.Bind(TextBox.TextProperty, PathBinding(XamlIlHelpers.ImportPointAddressText()));
@@ -75,7 +75,7 @@ public partial class ImportReviewWindow : Window
                 FontSize = 12,
                 Padding = new Thickness(6, 0, 6, 0),
                 BorderThickness = new Thickness(0, 0, 0, 0),
-                Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+                Background = Brushes.Transparent,
             };
             Grid.SetColumn(nameBox, 2);
             nameBox.Bind(TextBox.TextProperty, PathBinding(XamlIlHelpers.ImportPointName()));

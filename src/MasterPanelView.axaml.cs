@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Fieldbench.App.Controls;
 using Fieldbench.App.Converters;
@@ -88,7 +87,7 @@ public partial class MasterPanelView : UserControl
             valueButton.Padding = new Thickness(0.0, 0.0, 0.0, 0.0);
             // Fully transparent rather than null, so the whole button area still takes pointer
             // hits while the row background shows through.
-            valueButton.Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
+            valueButton.Background = Brushes.Transparent;
             valueButton.BorderThickness = new Thickness(0.0, 0.0, 0.0, 0.0);
             valueButton.Bind(Button.CommandProperty, PathBinding(context, Button.CommandProperty, CompiledAvaloniaXaml.XamlIlHelpers.RegisterRowBeginEditCommand()));
             // The button shows only while the edit-mode flag is false; the edit box below binds

@@ -9,7 +9,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 
 namespace CompiledAvaloniaXaml {
@@ -21,11 +20,6 @@ namespace CompiledAvaloniaXaml {
         /// FbRadius, because they are looked up here while the styles are being built.
         /// </summary>
         public static unsafe void ApplyControlStyles(IServiceProvider services, Styles styles) {
-            // The literals are ARGB. transparent has alpha 0, so its white colour channels never
-            // show. It serves as a background that still takes hit tests, unlike a null brush.
-            var white = new ImmutableSolidColorBrush(0xFFFFFFFFu);
-            var transparent = new ImmutableSolidColorBrush(0x00FFFFFFu);
-
             styles.Add(new Style(x => x.OfType<TextBlock>()) {
                 Setters = {
                     new Setter(TextBlock.FontFamilyProperty, ResolveStaticResource(services, "FbSans")),
@@ -56,7 +50,7 @@ namespace CompiledAvaloniaXaml {
             styles.Add(new Style(x => x.OfType<Button>().Class("primary")) {
                 Setters = {
                     new Setter(TemplatedControl.BackgroundProperty, new DynamicResourceExtension("FbBlue")),
-                    new Setter(TemplatedControl.ForegroundProperty, white),
+                    new Setter(TemplatedControl.ForegroundProperty, Brushes.White),
                     new Setter(TemplatedControl.FontSizeProperty, 12.5d),
                     new Setter(TemplatedControl.FontWeightProperty, FontWeight.Medium),
                     new Setter(Layoutable.HeightProperty, 32d),
@@ -75,7 +69,7 @@ namespace CompiledAvaloniaXaml {
                 Setters = {
                     new Setter(ContentPresenter.BackgroundProperty, new DynamicResourceExtension("FbBlue")),
                     new Setter(Visual.OpacityProperty, 0.92d),
-                    new Setter(ContentPresenter.ForegroundProperty, white),
+                    new Setter(ContentPresenter.ForegroundProperty, Brushes.White),
                 }
             });
 
@@ -85,13 +79,13 @@ namespace CompiledAvaloniaXaml {
                 Setters = {
                     new Setter(ContentPresenter.BackgroundProperty, new DynamicResourceExtension("FbBlue")),
                     new Setter(Visual.OpacityProperty, 0.85d),
-                    new Setter(ContentPresenter.ForegroundProperty, white),
+                    new Setter(ContentPresenter.ForegroundProperty, Brushes.White),
                 }
             });
 
             styles.Add(new Style(x => x.OfType<Button>().Class("ghost")) {
                 Setters = {
-                    new Setter(TemplatedControl.BackgroundProperty, transparent),
+                    new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
                     new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("FbPewter")),
                     new Setter(TemplatedControl.FontSizeProperty, 12.5d),
                     new Setter(Layoutable.HeightProperty, 32d),
@@ -111,7 +105,7 @@ namespace CompiledAvaloniaXaml {
 
             styles.Add(new Style(x => x.OfType<Button>().Class("act")) {
                 Setters = {
-                    new Setter(TemplatedControl.BackgroundProperty, transparent),
+                    new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
                     new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("FbPewter")),
                     new Setter(TemplatedControl.FontSizeProperty, 12d),
                     new Setter(Layoutable.HeightProperty, 28d),
@@ -133,7 +127,7 @@ namespace CompiledAvaloniaXaml {
             // crowded rather than growing the button.
             styles.Add(new Style(x => x.OfType<Button>().Class("mini")) {
                 Setters = {
-                    new Setter(TemplatedControl.BackgroundProperty, transparent),
+                    new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
                     new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("FbPewter")),
                     new Setter(TemplatedControl.FontSizeProperty, 10d),
                     new Setter(Layoutable.WidthProperty, 22d),

@@ -14,7 +14,7 @@ public class App : Application
     /// <summary>Tokens, the English strings, the Fluent theme and the control styles, in that order.</summary>
     public override void Initialize()
     {
-        var tokens = (ResourceDictionary)AvaloniaXamlLoader.Load(new Uri("avares://Fieldbench.App/Fieldbench/Fieldbench/Themes/Tokens.axaml"));
+        var tokens = (ResourceDictionary)AvaloniaXamlLoader.Load(new Uri("avares://Fieldbench.App/Themes/Tokens.axaml"));
         Resources.MergedDictionaries.Add(tokens);
         var services = new XamlIlContext.Context<App>(null, this);
         services.PushParent(tokens);

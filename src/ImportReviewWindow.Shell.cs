@@ -10,7 +10,7 @@ public partial class ImportReviewWindow
     {
         InitializeComponent();
         this.FindControl<ItemsControl>("RowList")!.ItemTemplate =
-            new FuncDataTemplate<ImportPointRowViewModel>((_, _) => (Control)XamlContextFactory.BuildContent(null!));
+            new FuncDataTemplate<ImportPointRowViewModel>((_, _) => (Control)XamlContextFactory.BuildPointRow(null!));
         // Import and Cancel both close the window.
         DataContextChanged += (_, _) =>
         {

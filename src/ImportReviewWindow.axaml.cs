@@ -16,7 +16,7 @@ public partial class ImportReviewWindow : Window
 {
     private partial class XamlContextFactory
     {
-        public static object BuildContent(IServiceProvider serviceProvider)
+        public static object BuildPointRow(IServiceProvider serviceProvider)
         {
             var row = new Border
             {

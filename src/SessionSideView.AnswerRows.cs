@@ -160,7 +160,7 @@ public partial class SessionSideView : UserControl
         }
 
         /// <summary>A note row of the answer: the field it is about, then the note (a plain row).</summary>
-        public static object BuildContent(IServiceProvider serviceProvider) => BuildPlainRow(serviceProvider);
+        public static object BuildNoteRow(IServiceProvider serviceProvider) => BuildPlainRow(serviceProvider);
     }
 }
 

@@ -247,7 +247,7 @@ public partial class SessionSideView : UserControl
 
         var notes = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<FieldNoteViewModel>((_, _) => SessionRowBuilders.BuildContent(null!) as Control)
+            ItemTemplate = new FuncDataTemplate<FieldNoteViewModel>((_, _) => SessionRowBuilders.BuildNoteRow(null!) as Control)
         };
         BindPath(notes, ItemsControl.ItemsSourceProperty, "Assistant.Notes");
 
